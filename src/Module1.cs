@@ -1,0 +1,1227 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Drawing.Printing;
+using System.Windows.Forms;
+using System.Xml.XPath;
+
+internal partial class Module1
+{
+  internal static unsafe void NoOp(void* bhp, void* bhq)
+  {
+    return;
+  }
+
+  internal static unsafe int GuidsEqual(Guid* bhp, Guid* bhq)
+  {
+    int bhr;
+    if (*(int*)bhp == *(int*)bhq && *(int*)((nint)bhp + 4) == *(int*)((nint)bhq + 4) && *(int*)((nint)bhp + 8) == *(int*)((nint)bhq + 8) && *(int*)((nint)bhp + 12) == *(int*)((nint)bhq + 12))
+      bhr = 1;
+    else
+      bhr = 0;
+    return (int) bhr;
+  }
+
+  /// <summary>
+  /// One specific failure code goes through y before the general b path.
+  /// </summary>
+  internal static void ThrowIfFailed(int bhp)
+  {
+    if (bhp == -2147024882)
+      y();
+    b((int) bhp);
+  }
+
+  /// <summary>
+  /// A null handle yields null. Otherwise the text is copied with the length reported by c.
+  /// </summary>
+  internal static unsafe char* GetStringPointer(BstrHandle* bhp)
+  {
+    uint bhq = (uint) *(int*)bhp;
+    if ((byte) (bhq == 0u ? 1 : 0) != 0)
+      return (char*) 0;
+
+    if (bhq != 0u)
+      return a((sbyte*) *(int*)bhp, c((char*) bhq));
+
+    return a((sbyte*) 0, 0u);
+  }
+
+  internal static unsafe void ReleaseBstr(BstrHandle* bhp)
+  {
+    d((void*) *(int*)bhp);
+    return;
+  }
+
+  internal static unsafe KeyRef* ResetHandle(KeyRef* bhp)
+  {
+    *(int*)bhp = 0;
+    return bhp;
+  }
+
+  /// <summary>
+  /// A shared block gains a reference at offset 8. A null source leaves the destination null.
+  /// </summary>
+  internal static unsafe KeyRef* CopyHandle(KeyRef* bhp, KeyRef* bhq)
+  {
+    int bhr = *(int*)bhq;
+    *(int*)bhp = bhr;
+    if (bhr != 0)
+      a((void*) (bhr + 8));
+
+    return bhp;
+  }
+
+  /// <summary>
+  /// Each string block is 12 bytes: the wide text pointer at offset 0, a lazily built narrow copy
+  /// at offset 4 (0 until first asked for), and a reference count at offset 8 that starts at 1. The
+  /// completion flag makes the finally free the block only when an exception escapes before it has
+  /// been stored in the handle.
+  /// </summary>
+  internal static unsafe KeyRef* CreateAnsi(KeyRef* bhp, sbyte* bhq)
+  {
+    KeyRef.StringBlock* bhr = (KeyRef.StringBlock*) axc(12u);
+    bool bht = false;
+
+    KeyRef.StringBlock* bhs;
+    try
+    {
+      KeyRef.StringBlock* num1 = bhr;
+      if (num1 != (KeyRef.StringBlock*) null)
+      {
+        *(int*)((nint) num1 + 4) = 0;
+        *(int*)((nint) num1 + 8) = 1;
+        *(int*)num1 = (int) i(bhq);
+        bhs = bhr;
+        bht = true;
+      }
+      else
+      {
+        bhs = (KeyRef.StringBlock*) null;
+        bht = true;
+      }
+    }
+    finally
+    {
+      if (!bht)
+        c((void*) bhr);
+    }
+    *(int*)bhp = (int) bhs;
+    // The handle is written before the null check, so after a failed allocation it holds null
+    // rather than a stale block.
+    if (bhs == (KeyRef.StringBlock*) null)
+      a(-2147024882);
+    return bhp;
+  }
+
+  /// <summary>
+  /// When bhr is true the text is duplicated into the block. When it is false the caller's pointer
+  /// is stored as is, so that text must outlive every handle sharing the block.
+  /// </summary>
+  internal static unsafe KeyRef* CreateWide(KeyRef* bhp, char* bhq, [MarshalAs(UnmanagedType.U1)] bool bhr)
+  {
+    KeyRef.StringBlock* bhs = (KeyRef.StringBlock*) axc(12u);
+    bool bhw = false;
+    KeyRef.StringBlock* bht;
+    try
+    {
+      KeyRef.StringBlock* num1 = bhs;
+      if (num1 != (KeyRef.StringBlock*) null)
+      {
+        *(int*)((nint) num1 + 4) = 0;
+        *(int*)((nint) num1 + 8) = 1;
+        if (bhr && bhq != null)
+        {
+          char* bhu = a((sbyte*) bhq, c(bhq));
+          *(int*)num1 = (int) bhu;
+          // A failed copy raises here while bhw is still false, so the finally frees the
+          // half-built block.
+          if (bhu == null)
+            a(-2147024882);
+        }
+        else
+          *(int*)num1 = (int) bhq;
+        bht = bhs;
+        bhw = true;
+      }
+      else
+      {
+        bht = (KeyRef.StringBlock*) null;
+        bhw = true;
+      }
+    }
+    finally
+    {
+      if (!bhw)
+        c((void*) bhs);
+    }
+    *(int*)bhp = (int) bht;
+    if (bht == null)
+      a(-2147024882);
+    return bhp;
+  }
+
+  /// <summary>
+  /// The handle is nulled after release, so calling this again is harmless.
+  /// </summary>
+  internal static unsafe void ReleaseStringHandle(KeyRef* bhp)
+  {
+    uint bhq = (uint) *(int*)bhp;
+    if (bhq != 0u)
+    {
+      ReleaseBlock((KeyRef.StringBlock*) bhq);
+      *(int*)bhp = 0;
+    }
+    return;
+  }
+
+  /// <summary>
+  /// This drops the old block and adds a reference to bhq's block. The self check matters: without
+  /// it, releasing the only reference would free the block before it could be shared back.
+  /// </summary>
+  internal static unsafe KeyRef* MoveHandle(KeyRef* bhp, KeyRef* bhq)
+  {
+    if ((nint) bhp != (nint) bhq)
+    {
+      uint bhs = (uint) *(int*)bhp;
+      if (bhs != 0u)
+      {
+        ReleaseBlock((KeyRef.StringBlock*) bhs);
+        *(int*)bhp = 0;
+      }
+      int bhr = *(int*)bhq;
+      *(int*)bhp = bhr;
+      if (bhr != 0)
+        a((void*) (bhr + 8));
+    }
+    return bhp;
+  }
+
+  /// <summary>
+  /// If bhq is this block's own cached narrow text, the handle is returned unchanged. Releasing
+  /// first would free bhq before it was read.
+  /// </summary>
+  internal static unsafe KeyRef* AssignAnsi(KeyRef* bhp, sbyte* bhq)
+  {
+    if (bhq != null)
+    {
+      uint bhs = (uint) *(int*)bhp;
+      sbyte* bhv;
+      if (bhs != 0u)
+      {
+        KeyRef.StringBlock* bht = (KeyRef.StringBlock*) bhs;
+        if (*(int*)((nint) bht + 4) == 0)
+          *(int*)((nint) bht + 4) = (int) bgd((char*) *(int*)bht);
+        bhv = (sbyte*) *(int*)((nint) bht + 4);
+      }
+      else
+        bhv = (sbyte*) null;
+      if ((nint) bhv == (nint) bhq)
+        return bhp;
+    }
+    uint bhs1 = (uint) *(int*)bhp;
+    if (bhs1 != 0u)
+    {
+      ReleaseBlock((KeyRef.StringBlock*) bhs1);
+      *(int*)bhp = 0;
+    }
+    KeyRef.StringBlock* bhr = (KeyRef.StringBlock*) axc(12u);
+    bool bhw = false;
+    try
+    {
+      KeyRef.StringBlock* num1 = bhr;
+      if (num1 != (KeyRef.StringBlock*) null)
+      {
+        *(int*)((nint) num1 + 4) = 0;
+        *(int*)((nint) num1 + 8) = 1;
+        *(int*)num1 = (int) i(bhq);
+      }
+      else
+        bhr = (KeyRef.StringBlock*) null;
+      bhw = true;
+    }
+    finally
+    {
+      if (!bhw)
+        c((void*) bhr);
+    }
+    *(int*)bhp = (int) bhr;
+    if (bhr == null)
+      a(-2147024882);
+    return bhp;
+  }
+
+  /// <summary>
+  /// The new block is built from bhq before the old one is released, so this stays correct when bhp
+  /// and bhq share a block.
+  /// </summary>
+  internal static unsafe KeyRef* AssignHandle(KeyRef* bhp, KeyRef* bhq)
+  {
+    KeyRef.StringBlock* bhs = (KeyRef.StringBlock*) axc(12u);
+    bool bhu = false;
+    KeyRef.StringBlock* bhr;
+    try
+    {
+      if (bhs != (KeyRef.StringBlock*) null)
+      {
+        bhr = a(bhs, bhp, bhq);
+        bhu = true;
+      }
+      else
+      {
+        bhr = (KeyRef.StringBlock*) null;
+        bhu = true;
+      }
+    }
+    finally
+    {
+      if (!bhu)
+        c((void*) bhs);
+    }
+    if (bhr == null)
+      a(-2147024882);
+    uint bht = (uint) *(int*)bhp;
+    if (bht != 0u)
+    {
+      ReleaseBlock((KeyRef.StringBlock*) bht);
+      *(int*)bhp = 0;
+    }
+    *(int*)bhp = (int) bhr;
+    return bhp;
+  }
+
+  /// <summary>
+  /// The narrow copy is built on first use and cached at offset 4. Later calls return the same
+  /// pointer until the block is released.
+  /// </summary>
+  internal static unsafe sbyte* GetAnsiPointer(KeyRef* bhp)
+  {
+    uint bhq = (uint) *(int*)bhp;
+    KeyRef.StringBlock* bhr;
+    sbyte* bhs;
+    if (bhq != 0u)
+    {
+      bhr = (KeyRef.StringBlock*) bhq;
+      if (*(int*)((nint) bhr + 4) == 0)
+        *(int*)((nint) bhr + 4) = (int) bgd((char*) *(int*)bhr);
+      bhs = (sbyte*) *(int*)((nint) bhr + 4);
+    }
+    else
+      bhs = (sbyte*) null;
+    return bhs;
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool AreHandlesEqual(KeyRef* bhp, KeyRef* bhq)
+  {
+    return (byte) (axj(bhp, bhq) == 0 ? 1 : 0) != 0;
+  }
+
+  /// <summary>
+  /// b decrements the count at offset 8. The block, its wide text and its narrow cache are freed
+  /// only when the count reaches 0. The remaining count is returned.
+  /// </summary>
+  internal static unsafe uint ReleaseBlock(KeyRef.StringBlock* bhp)
+  {
+    uint bhs = (uint) b((int*)((nint) bhp + 8));
+    if (bhs == 0u && bhp != null)
+    {
+      uint bhr = (uint) *(int*)bhp;
+      if (bhr != 0u)
+        d((void*) bhr);
+      uint bhq = (uint) *(int*)((nint) bhp + 4);
+      if (bhq != 0u)
+        b((void*) bhq);
+      c((void*) bhp);
+    }
+    return bhs;
+  }
+
+  /// <summary>
+  /// Compares UTF-16 code units up to the shorter length and returns the difference of the first
+  /// unequal pair. Otherwise the shorter text sorts first: "ab" against "abc" gives -1.
+  /// </summary>
+  internal static unsafe int CompareBlocks(KeyRef.StringBlock* bhp, KeyRef.StringBlock* bhq)
+  {
+    uint bhw = a((char*) *(int*)bhp);
+    uint bhu = a((char*) *(int*)bhq);
+    uint bhr = bhw;
+    if (bhw > bhu)
+      bhr = bhu;
+    char* bhs = (char*) *(int*)bhq;
+    char* bht = (char*) *(int*)bhp;
+    if (bhr > 0u)
+    {
+      while (true)
+      {
+        uint num1 = bhr - 1u;
+        bhr = num1;
+        ushort num2 = *(ushort*)bht;
+        ushort num3 = *(ushort*)bhs;
+        bhs = (char*) ((nint) bhs + 2);
+        bht = (char*) ((nint) bht + 2);
+        if ((int) num2 != (int) num3)
+          return (int) *(ushort*) ((nint) bht - 2) - (int) *(ushort*) ((nint) bhs - 2);
+        if (bhr == 0u)
+          break;
+      }
+    }
+    if (bhw < bhu)
+      return -1;
+    return bhw != bhu ? 1 : 0;
+  }
+
+  /// <summary>
+  /// Only types 10, 11 and 3 are built. Any other type raises before the type-3 fallback is
+  /// written. For type 11, nonzero bhq is stored as -1 and zero as 0, because ~(-1) == 0.
+  /// </summary>
+  internal static unsafe Variant* InitVariant(Variant* bhp, int bhq, ushort bhr)
+  {
+    switch (bhr)
+    {
+      case 10:
+        *(short*) bhp = (short) 10;
+        *(int*) ((nint) bhp + 8) = bhq;
+        break;
+      case 11:
+        *(short*) bhp = (short) 11;
+        int num = -1;
+        if (bhq == 0)
+          num = ~num;
+        short num2 = (short) num;
+        *(short*) ((nint) bhp + 8) = num2;
+        break;
+      default:
+        if (bhr != 3)
+          a(-2147024809);
+        *(short*) bhp = (short) 3;
+        *(int*) ((nint) bhp + 8) = bhq;
+        break;
+    }
+    return bhp;
+  }
+
+  internal static unsafe void ClearVariant(Variant* bhp)
+  {
+    a((VariantBase*) bhp);
+  }
+
+  /// <summary>
+  /// Returns -1, 0 or 1 for the first differing unsigned byte within bhr bytes. A length of 0
+  /// returns 0 without reading either buffer.
+  /// </summary>
+  internal static unsafe int CompareBytes(sbyte* bhp, sbyte* bhq, uint bhr)
+  {
+    uint bhw = bhr;
+    sbyte* bhu = bhq;
+    int bhv = 0;
+    if (bhr != 0u)
+    {
+      byte num1 = *(byte*) bhp;
+      byte num2 = *(byte*) bhq;
+      // Only bhu advances. bhx is the fixed distance from bhq to bhp, so bhx + bhu addresses the
+      // matching byte in bhp.
+      int bhx = (int) ((nint) bhp - (nint) bhq);
+      while (true)
+      {
+        if ((uint) num1 < (uint) num2)
+        {
+          bhv = -1;
+          break;
+        }
+        if ((uint) num1 > (uint) num2)
+        {
+          bhv = 1;
+          break;
+        }
+        if (bhw == 1u)
+          break;
+        uint num = bhw - 1u;
+        bhw = num;
+        bhu = (sbyte*) ((nint) bhu + 1);
+        num1 = *(byte*) (bhx + (nint) bhu);
+        num2 = *(byte*) bhu;
+      }
+    }
+    return (int) bhv;
+  }
+
+  internal static unsafe sbyte* CopyBytes(sbyte* bhp, sbyte* bhq, uint bhr)
+  {
+    return (sbyte*) a((void*) bhp, (void*) bhq, bhr);
+  }
+
+  internal static unsafe int IsUnknownGuid(Guid* bhp)
+  {
+    int bhq;
+    if (*(int*)bhp == 0 && *(int*)((nint) bhp + 4) == 0 && *(int*)((nint) bhp + 8) == 192 && *(int*)((nint) bhp + 12) == 1174405120)
+      bhq = 1;
+    else
+      bhq = 0;
+    return (int) bhq;
+  }
+
+  internal static unsafe void RegisterCallback()
+  {
+    a((delegate*<void>) &ca);
+  }
+
+  internal static unsafe void ReleaseRt(rt.a* bhp)
+  {
+    d((void*) *(int*)bhp);
+    return;
+  }
+
+  /// <summary>
+  /// The flag accessors read and write single bytes at offsets 40 through 46 of the state block.
+  /// Any nonzero byte reads as true.
+  /// </summary>
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool GetFlag40(ComObjectState* bhp)
+  {
+    return *(byte*) ((nint) bhp + 40) != (byte) 0;
+  }
+
+  internal static unsafe void SetFlag40(ComObjectState* bhp, [MarshalAs(UnmanagedType.U1)] bool bhq)
+  {
+    *(bool*) ((nint) bhp + 40) = bhq;
+    return;
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool GetFlag41(ComObjectState* bhp)
+  {
+    return *(byte*) ((nint) bhp + 41) != (byte) 0;
+  }
+
+  internal static unsafe void SetFlag41(ComObjectState* bhp, [MarshalAs(UnmanagedType.U1)] bool bhq)
+  {
+    *(bool*) ((nint) bhp + 41) = bhq;
+    return;
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool GetFlag42(ComObjectState* bhp)
+  {
+    return *(byte*) ((nint) bhp + 42) != (byte) 0;
+  }
+
+  internal static unsafe void SetFlag42(ComObjectState* bhp, [MarshalAs(UnmanagedType.U1)] bool bhq)
+  {
+    *(bool*) ((nint) bhp + 42) = bhq;
+    return;
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool GetFlag43(ComObjectState* bhp)
+  {
+    return *(byte*) ((nint) bhp + 43) != (byte) 0;
+  }
+
+  internal static unsafe void SetFlag43(ComObjectState* bhp, [MarshalAs(UnmanagedType.U1)] bool bhq)
+  {
+    *(bool*) ((nint) bhp + 43) = bhq;
+    return;
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool GetFlag44(ComObjectState* bhp)
+  {
+    return *(byte*) ((nint) bhp + 44) != (byte) 0;
+  }
+
+  internal static unsafe void SetFlag44(ComObjectState* bhp, [MarshalAs(UnmanagedType.U1)] bool bhq)
+  {
+    *(bool*) ((nint) bhp + 44) = bhq;
+    return;
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool GetFlag45(ComObjectState* bhp)
+  {
+    return *(byte*) ((nint) bhp + 45) != (byte) 0;
+  }
+
+  internal static unsafe void SetFlag45(ComObjectState* bhp, [MarshalAs(UnmanagedType.U1)] bool bhq)
+  {
+    *(bool*) ((nint) bhp + 45) = bhq;
+    return;
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool GetFlag46(ComObjectState* bhp)
+  {
+    return *(byte*) ((nint) bhp + 46) != (byte) 0;
+  }
+
+  internal static unsafe void SetFlag46(ComObjectState* bhp, [MarshalAs(UnmanagedType.U1)] bool bhq)
+  {
+    *(bool*) ((nint) bhp + 46) = bhq;
+    return;
+  }
+
+  internal static unsafe FlagHolder* GetInnerHandle(ComObjectState* bhp)
+  {
+    return (FlagHolder*) ((nint) bhp + 12);
+  }
+
+  internal static unsafe OwnerHandle* GetOwnerPointer(ComObjectState* bhp)
+  {
+    return (OwnerHandle*) *(int*) ((nint) bhp + 32);
+  }
+
+  internal static unsafe void DisposeBr(ComWrapper* bhp)
+  {
+    a((ComSlot*) bhp);
+    return;
+  }
+
+  /// <summary>
+  /// Each block carries an 8-byte header whose first word links to the previous head, so *bhp is
+  /// the list head. The caller gets the address after the header: a request for 100 bytes allocates
+  /// 108 and returns base + 8.
+  /// </summary>
+  internal static unsafe void* AllocateBlock(MemoryPool* bhp, uint bhq)
+  {
+    MemoryPool.a* bhr1;
+    uint bhs = default (uint);
+    // This keeps bhq + 8 from wrapping around. Wrapping would allocate a block smaller than
+    // requested.
+    if (uint.MaxValue - bhq >= 8u)
+      bhs = bhq + 8u;
+    else
+      ThrowIfFailed(-2147024362);
+    bhr1 = (MemoryPool.a*) b(bhs);
+    if (bhr1 == null)
+      return (void*) null;
+    *(int*)bhr1 = *(int*)bhp;
+    *(int*)bhp = (int) bhr1;
+    return (void*) ((nint) bhr1 + 8);
+  }
+
+  /// <summary>
+  /// Each GetRequired accessor raises when the handle is null, so callers never receive a null
+  /// target.
+  /// </summary>
+  internal static unsafe g5* GetRequiredGg(RequiredHandle* bhp)
+  {
+    uint bhq = (uint) *(int*)bhp;
+    if (bhq == 0u)
+      a(-2147467261);
+    return (g5*) bhq;
+  }
+
+  internal static unsafe na* GetRequiredRu(RuHandle* bhp)
+  {
+    uint bhq = (uint) *(int*)bhp;
+    if (bhq == 0u)
+      a(-2147467261);
+    return (na*) bhq;
+  }
+
+  internal static unsafe na** CastRuHandle(RuHandle* bhp)
+  {
+    return (na**) bhp;
+  }
+
+  internal static unsafe ay* GetRequiredA2(A2Handle* bhp)
+  {
+    uint bhq = (uint) *(int*)bhp;
+    if (bhq == 0u)
+      a(-2147467261);
+    return (ay*) bhq;
+  }
+
+  internal static unsafe kw* GetRequiredDu(DuHandle* bhp)
+  {
+    uint bhq = (uint) *(int*)bhp;
+    if (bhq == 0u)
+      a(-2147467261);
+    return (kw*) bhq;
+  }
+
+  internal static unsafe ql* GetRlPointer(RlHandle* bhp)
+  {
+    return (ql*) *(int*) bhp;
+  }
+
+  /// <summary>
+  /// The string layout is: text stored inline at offset 0 while the capacity at offset 20 is below
+  /// 16, otherwise a heap pointer at offset 0, with the length at offset 16. Capacity 15 with
+  /// length 0 is the empty inline state, set before copying so the copy starts from a valid string.
+  /// </summary>
+  internal static unsafe AnsiString* CloneString(AnsiString* bhp, AnsiString* bhq)
+  {
+    *(int*)((nint) bhp + 20) = 15;
+    *(int*)((nint) bhp + 16) = 0;
+    *(sbyte*) bhp = (sbyte) 0;
+    b(bhp, bhq, 0u, uint.MaxValue);
+    return bhp;
+  }
+
+  internal static unsafe AnsiString* ResetString(AnsiString* bhp)
+  {
+    *(int*)((nint) bhp + 20) = 15;
+    *(int*)((nint) bhp + 16) = 0;
+    *(sbyte*) bhp = (sbyte) 0;
+    return bhp;
+  }
+
+  internal static unsafe AnsiString* SetAnsiText(AnsiString* bhp, sbyte* bhq)
+  {
+    *(int*)((nint) bhp + 20) = 15;
+    *(int*)((nint) bhp + 16) = 0;
+    *(sbyte*) bhp = (sbyte) 0;
+    // A hand-rolled length scan. An empty string gives length 0 and copies nothing.
+    sbyte* bhr = bhq;
+    if ((int) *bhq != 0)
+    {
+      do
+      {
+        bhr = (sbyte*) ((nint) bhr + 1);
+      }
+      while ((int) *bhr != 0);
+    }
+    int num = (int) ((nint) bhr - (nint) bhq);
+    a(bhp, bhq, (uint) num);
+    return bhp;
+  }
+
+  internal static unsafe AnsiString* CopyString(AnsiString* bhp, AnsiString* bhq)
+  {
+    return MoveString(bhp, bhq);
+  }
+
+  /// <summary>
+  /// Only capacities of 16 or more own heap memory. The string is reset to empty inline afterwards,
+  /// so a second free does nothing.
+  /// </summary>
+  internal static unsafe void FreeString(AnsiString* bhp)
+  {
+    if (16u <= (uint) *(int*)((nint) bhp + 20))
+      c((void*) *(int*)bhp);
+    *(int*)((nint) bhp + 20) = 15;
+    *(int*)((nint) bhp + 16) = 0;
+    *(sbyte*) bhp = (sbyte) 0;
+  }
+
+  internal static unsafe AnsiString* SetAnsiCopy(AnsiString* bhp, sbyte* bhq)
+  {
+    sbyte* bhr = bhq;
+    if ((int) *bhq != 0)
+    {
+      do
+      {
+        bhr = (sbyte*) ((nint) bhr + 1);
+      }
+      while ((int) *bhr != 0);
+    }
+    int num = (int) ((nint) bhr - (nint) bhq);
+    return a(bhp, bhq, (uint) num);
+  }
+
+  /// <summary>
+  /// The source's text is read from inline storage or the heap pointer by the capacity rule, then
+  /// handed to d with its length.
+  /// </summary>
+  internal static unsafe uint CopySpan(AnsiString* bhp, AnsiString* bhq, uint bhr)
+  {
+    uint bht = (uint) *(int*)((nint) bhq + 16);
+    sbyte* bhs;
+    if (16u <= (uint) *(int*)((nint) bhq + 20))
+      bhs = (sbyte*) *(int*)bhq;
+    else
+      bhs = (sbyte*) bhq;
+    return (uint) d(bhp, bhs, bhr, bht);
+  }
+
+  internal static unsafe CookieHandle* ResetCookie(CookieHandle* bhp)
+  {
+    *(int*)bhp = 0;
+    return bhp;
+  }
+
+  internal static unsafe CookieTarget* GetCookieHandle(CookieHandle* bhp)
+  {
+    return (CookieTarget*) *(int*) bhp;
+  }
+
+  internal static unsafe CookieTarget* GetRequiredCookie(CookieHandle* bhp)
+  {
+    uint bhq = (uint) *(int*)bhp;
+    if (bhq == 0u)
+      a(-2147467261);
+    return (CookieTarget*) bhq;
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool HasCookie(CookieHandle* bhp)
+  {
+    int num;
+    if (*(int*)bhp == 0)
+      num = 0;
+    else
+      num = 1;
+    return (byte) num != (byte) 0;
+  }
+
+  internal static unsafe RbHandle* ResetRb(RbHandle* bhp)
+  {
+    *(int*)bhp = 0;
+    return bhp;
+  }
+
+  internal static unsafe RbTarget* GetRbHandle(RbHandle* bhp)
+  {
+    return (RbTarget*) *(int*) bhp;
+  }
+
+  internal static unsafe RbTarget* GetRequiredRb(RbHandle* bhp)
+  {
+    uint bhq = (uint) *(int*)bhp;
+    if (bhq == 0u)
+      a(-2147467261);
+    return (RbTarget*) bhq;
+  }
+
+  /// <summary>
+  /// A null output pointer gets an error code instead of a write.
+  /// </summary>
+  internal static unsafe int TrySetTrue(OutFlag* bhp, uint* bhq)
+  {
+    if (bhq == (uint*) null)
+      return -2147467261;
+    *(int*)bhq = 1;
+    return 0;
+  }
+
+  internal static unsafe Position* CopyFlHandle(FlagHolder* bhp, Position* bhq)
+  {
+    *(int*)bhq = *(int*)bhp;
+    return bhq;
+  }
+
+  /// <summary>
+  /// The handle is kept as a 32-bit value. It is zeroed after Free so the same handle is not freed
+  /// twice.
+  /// </summary>
+  [DebuggerStepThrough]
+  [SecurityCritical]
+  internal static unsafe void FreeGcHandle(GcHandleRef* bhp)
+  {
+    IntPtr num = new IntPtr(*(int*)bhp);
+    GCHandle gcHandle = (GCHandle) num;
+    gcHandle.Free();
+    *(int*)bhp = 0;
+  }
+
+  /// <summary>
+  /// Retargets the existing handle to the navigator without allocating a new one.
+  /// </summary>
+  [DebuggerStepThrough]
+  [SecurityCritical]
+  internal static unsafe GcHandleRef* SetGcTarget(GcHandleRef* bhp, XPathNavigator bhq)
+  {
+    IntPtr num = new IntPtr(*(int*)bhp);
+    GCHandle gcHandle = (GCHandle) num;
+    gcHandle.Target = (object) bhq;
+    return bhp;
+  }
+
+  [SecuritySafeCritical]
+  internal static unsafe XPathNavigator GetGcTarget(GcHandleRef* bhp)
+  {
+    IntPtr num = new IntPtr(*(int*)bhp);
+    GCHandle gcHandle = (GCHandle) num;
+    return (XPathNavigator) gcHandle.Target;
+  }
+
+  [SecuritySafeCritical]
+  internal static unsafe XPathNavigator GetGcTargetSafe(GcHandleRef* bhp)
+  {
+    IntPtr num = new IntPtr(*(int*)bhp);
+    GCHandle gcHandle = (GCHandle) num;
+    return (XPathNavigator) gcHandle.Target;
+  }
+
+  internal static unsafe ClTarget* GetClHandle(ClHandle* bhp)
+  {
+    return (ClTarget*) *(int*) bhp;
+  }
+
+  internal static unsafe OfTarget* GetRequiredOf(OfHandle* bhp)
+  {
+    uint bhq = (uint) *(int*)bhp;
+    if (bhq == 0u)
+      a(-2147467261);
+    return (OfTarget*) bhq;
+  }
+
+  internal static unsafe N3Target* GetRequiredN3(N3Handle* bhp)
+  {
+    uint bhq = (uint) *(int*)bhp;
+    if (bhq == 0u)
+      a(-2147467261);
+    return (N3Target*) bhq;
+  }
+
+  internal static unsafe CvTarget* GetCvHandle(CvHandle* bhp)
+  {
+    return (CvTarget*) *(int*) bhp;
+  }
+
+  internal static unsafe uint IncrementK7(RefCounter* bhp)
+  {
+    *(int*)((nint) bhp + 4) = *(int*)((nint) bhp + 4) + 1;
+    return (uint) *(int*)((nint) bhp + 4);
+  }
+
+  internal static unsafe OwTarget* GetRequiredOw(OwHandle* bhp)
+  {
+    uint bhq = (uint) *(int*)bhp;
+    if (bhq == 0u)
+      a(-2147467261);
+    return (OwTarget*) bhq;
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool HasOw(OwHandle* bhp)
+  {
+    int num;
+    if (*(int*)bhp == 0)
+      num = 0;
+    else
+      num = 1;
+    return (byte) num != (byte) 0;
+  }
+
+  internal static unsafe PTarget* GetRequiredP(PHandle* bhp)
+  {
+    uint bhq = (uint) *(int*)bhp;
+    if (bhq == 0u)
+      a(-2147467261);
+    return (PTarget*) bhq;
+  }
+
+  internal static unsafe LcTarget* GetRequiredLc(LcHandle* bhp)
+  {
+    uint bhq = (uint) *(int*)bhp;
+    if (bhq == 0u)
+      a(-2147467261);
+    return (LcTarget*) bhq;
+  }
+
+  internal static unsafe Cursor* CopyHcTo(ComSlot* bhp, Cursor* bhq)
+  {
+    *(int*)bhq = *(int*)((nint) bhp + 4);
+    return bhq;
+  }
+
+  internal static unsafe void ReleaseIx(Iterator* bhp)
+  {
+    a(bhp);
+    return;
+  }
+
+  internal static unsafe ValueCursor* CopyIxValue(Iterator* bhp, ValueCursor* bhq)
+  {
+    *(int*)bhq = *(int*)bhp;
+    return bhq;
+  }
+
+  internal static unsafe ValueCursor* ReadIxValue(Iterator* bhp, ValueCursor* bhq)
+  {
+    *(int*)bhq = *(int*)((nint) bhp + 4);
+    return bhq;
+  }
+
+  internal static unsafe PzTarget* GetRequiredPz(PzHandle* bhp)
+  {
+    uint bhq = (uint) *(int*)bhp;
+    if (bhq == 0u)
+      a(-2147467261);
+    return (PzTarget*) bhq;
+  }
+
+  internal static unsafe Offset* OffsetKf(Cursor* bhp)
+  {
+    return (Offset*) (*(int*) bhp + 12);
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool NotEqualF8(Handle8* bhp, Handle8* bhq)
+  {
+    return (byte) ((byte) (*(int*) bhp == *(int*) bhq ? 1 : 0) == (byte) 0 ? 1 : 0) != (byte) 0;
+  }
+
+  internal static unsafe ValueTarget* GetOoHandle(ValueCursor* bhp)
+  {
+    return (ValueTarget*) *(int*) bhp;
+  }
+
+  /// <summary>
+  /// Steps forward by 4 bytes, one 32-bit slot.
+  /// </summary>
+  internal static unsafe ValueCursor* AdvanceOg(ValueCursor* bhp)
+  {
+    *(int*)bhp = *(int*)bhp + 4;
+    return bhp;
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool NotEqualPr(PrHandle* bhp, PrHandle* bhq)
+  {
+    return (byte) ((byte) (*(int*) bhp == *(int*) bhq ? 1 : 0) == (byte) 0 ? 1 : 0) != (byte) 0;
+  }
+
+  internal static unsafe AnsiString* GetFzString(Position* bhp)
+  {
+    return (AnsiString*) (*(int*) bhp + 8);
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool NotEqualFz(Position* bhp, Position* bhq)
+  {
+    return (byte) ((byte) (*(int*) bhp == *(int*) bhq ? 1 : 0) == (byte) 0 ? 1 : 0) != (byte) 0;
+  }
+
+  /// <summary>
+  /// Inline text is copied along with its terminator (length + 1 bytes). Heap text moves by
+  /// pointer, and the source's length and capacity are zeroed so it no longer owns the buffer.
+  /// </summary>
+  internal static unsafe AnsiString* MoveString(AnsiString* bhp, AnsiString* bhq)
+  {
+    // When the source and destination are the same string, the string is left untouched. Otherwise
+    // it would free its own text first.
+    if ((nint) bhp != (nint) bhq)
+    {
+      if (16u <= (uint) *(int*)((nint) bhp + 20))
+        c((void*) *(int*)bhp);
+      *(int*)((nint) bhp + 20) = 15;
+      *(int*)((nint) bhp + 16) = 0;
+      *(sbyte*) bhp = (sbyte) 0;
+      if ((uint) *(int*)((nint) bhq + 20) < 16u)
+        a((void*) bhp, (void*) bhq, (uint) (*(int*) ((nint) bhq + 16) + 1));
+      else
+      {
+        *(int*)bhp = *(int*)bhq;
+        *(int*)bhq = 0;
+      }
+      *(int*)((nint) bhp + 16) = *(int*)((nint) bhq + 16);
+      *(int*)((nint) bhp + 20) = *(int*)((nint) bhq + 20);
+      *(int*)((nint) bhq + 16) = 0;
+      *(int*)((nint) bhq + 20) = 0;
+    }
+    return bhp;
+  }
+
+  internal static unsafe AnsiString* CloneStringSpan(AnsiString* bhp, AnsiString* bhq)
+  {
+    return a(bhp, bhq, 0u, uint.MaxValue);
+  }
+
+  internal static unsafe void FreeEv(EvHandle* bhp)
+  {
+    c((void*) *(int*)bhp);
+    return;
+  }
+
+  /// <summary>
+  /// The right-hand text is taken from its inline or heap storage by the same capacity rule. The
+  /// result is true only when the comparison is negative.
+  /// </summary>
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool IsLessThan(StringLess* bhp, AnsiString* bhq, AnsiString* bhr)
+  {
+    uint bht = (uint) *(int*)((nint) bhr + 16);
+    sbyte* bhs;
+    if (16u <= (uint) *(int*)((nint) bhr + 20))
+      bhs = (sbyte*) *(int*)bhr;
+    else
+      bhs = (sbyte*) bhr;
+    return (byte) (a(bhq, 0u, (uint) *(int*)((nint) bhq + 16), bhs, bht) < 0 ? 1 : 0) != (byte) 0;
+  }
+
+  internal static unsafe void FreeM2(M2Handle* bhp)
+  {
+    c((void*) *(int*)((nint) bhp + 4));
+    return;
+  }
+
+  internal static unsafe AnsiString* GetNcString(nc.NcBlock* bhp)
+  {
+    return (AnsiString*) ((nint) bhp + 12);
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool EqualF8(Handle8* bhp, Handle8* bhq)
+  {
+    return (byte) (*(int*) bhp == *(int*) bhq ? 1 : 0) != (byte) 0;
+  }
+
+  internal static unsafe nc.NcBlock* GetH6Handle(NcHandle* bhp)
+  {
+    return (nc.NcBlock*) *(int*) bhp;
+  }
+
+  internal static unsafe AnsiString* CopyIntoString(AnsiString* bhp, AnsiString* bhq)
+  {
+    return b(bhp, bhq, 0u, uint.MaxValue);
+  }
+
+  internal static unsafe AnsiString* AssignSpan(AnsiString* bhp, AnsiString* bhq)
+  {
+    return a(bhp, bhq, 0u, uint.MaxValue);
+  }
+
+  internal static unsafe void ReleaseK6(K6Handle* bhp, by.K6Block* bhq, uint bhr)
+  {
+    c((void*) bhq);
+  }
+
+  internal static unsafe Offset* GetNcOffset(nc.NcBlock* bhp)
+  {
+    return (Offset*) ((nint) bhp + 12);
+  }
+
+  internal static unsafe void ReleaseMf(MfHandle* bhp, nc.NcBlock* bhq, uint bhr)
+  {
+    c((void*) bhq);
+  }
+
+  internal static unsafe void ReleaseR5(R5Handle* bhp, ValueTarget* bhq, uint bhr)
+  {
+    c((void*) bhq);
+  }
+
+  /// <summary>
+  /// True only when bhq lies in the half-open range from the text start to start plus length. The
+  /// terminator position counts as outside.
+  /// </summary>
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool IsInsideBuffer(AnsiString* bhp, sbyte* bhq)
+  {
+    if (bhq != null)
+    {
+      sbyte* bhr;
+      sbyte* bhs;
+      uint bht = (uint) *(int*)((nint) bhp + 20);
+      if (16u <= bht)
+        bhs = (sbyte*) *(int*)bhp;
+      else
+        bhs = (sbyte*) bhp;
+      if ((nuint) (nint) bhq >= (nuint) (nint) bhs)
+      {
+        if (16u <= bht)
+          bhr = (sbyte*) *(int*)bhp;
+        else
+          bhr = (sbyte*) bhp;
+        if ((nuint) (*(int*)((nint) bhp + 16) + (nint) bhr) > (nuint) (nint) bhq)
+          return true;
+      }
+    }
+    return false;
+  }
+
+  internal static unsafe nc.NcBlock** GetHcSlot(ComSlot* bhp)
+  {
+    return (nc.NcBlock**) (*(int*)((nint) bhp + 4) + 4);
+  }
+
+  internal static unsafe sbyte* GetNcByte56(nc.NcBlock* bhp)
+  {
+    return (sbyte*) ((nint) bhp + 56);
+  }
+
+  internal static unsafe sbyte* GetNcByte57(nc.NcBlock* bhp)
+  {
+    return (sbyte*) ((nint) bhp + 57);
+  }
+
+  internal static unsafe nc.NcBlock** CastNcHandle(nc.NcBlock* bhp)
+  {
+    return (nc.NcBlock**) bhp;
+  }
+
+  internal static unsafe nc.NcBlock** GetNcSlot1(nc.NcBlock* bhp)
+  {
+    return (nc.NcBlock**) ((nint) bhp + 4);
+  }
+
+  internal static unsafe nc.NcBlock** GetNcSlot2(nc.NcBlock* bhp)
+  {
+    return (nc.NcBlock**) ((nint) bhp + 8);
+  }
+
+  internal static unsafe Handle8* ReleaseF8(Handle8* bhp)
+  {
+    b((NcHandle*) bhp);
+    return bhp;
+  }
+
+  /// <summary>
+  /// On overflow the error code is returned and *bhp is left unwritten.
+  /// </summary>
+  internal static unsafe int AddUintChecked(uint* bhp, uint bhq, uint bhr)
+  {
+    if (uint.MaxValue - bhq < bhr)
+      return -2147024362;
+    *(int*)bhp = (int) (bhq + bhr);
+    return 0;
+  }
+
+  /// <summary>
+  /// The byte at offset 4 marks ownership. The pointer is released only when it is set, and the
+  /// flag is cleared so the release happens once.
+  /// </summary>
+  internal static unsafe void ReleaseR6(R6Handle* bhp)
+  {
+    if (*(byte*) ((nint) bhp + 4) != (byte) 0)
+    {
+      a((void*) *(int*)bhp);
+      *(sbyte*) ((nint) bhp + 4) = (sbyte) 0;
+    }
+  }
+
+  /// <summary>
+  /// True only when the full texts compare equal, using the same inline-or-heap choice for bhq.
+  /// </summary>
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool IsEqualString(AnsiString* bhp, AnsiString* bhq)
+  {
+    uint bhs = (uint) *(int*)((nint) bhq + 16);
+    sbyte* bhr;
+    if (16u <= (uint) *(int*)((nint) bhq + 20))
+      bhr = (sbyte*) *(int*)bhq;
+    else
+      bhr = (sbyte*) bhq;
+    return (byte) (a(bhp, 0u, (uint) *(int*)((nint) bhp + 16), bhr, bhs) == 0 ? 1 : 0) != (byte) 0;
+  }
+
+  internal static unsafe void InvokeFl(FlagHolder* bhp, Position bhq, Position bhr, Position bhs)
+  {
+    ByteSpan bht = default (ByteSpan);
+    a(bhp, bhq, bhr, bhs, bht);
+  }
+
+  internal static unsafe ValueTarget* ApplyIx(Iterator* bhp, PrHandle bhq, PrHandle bhr, ValueTarget* bhs)
+  {
+    PrHandle bhv = bhr;
+    PrHandle bhw = bhq;
+    Allocator bhu = default (Allocator);
+    return a(bhw, bhv, bhs, (R5Handle*) ((nint) bhp + 12), bhu);
+  }
+
+  internal static unsafe AnsiString* GetQyString(Offset* bhp)
+  {
+    return (AnsiString*) bhp;
+  }
+
+  internal static unsafe ValueTarget* ApplyIxOo(Iterator* bhp, ValueTarget* bhq, ValueTarget* bhr, ValueTarget* bhs)
+  {
+    Allocator bhu = default (Allocator);
+    return a(bhq, bhr, bhs, (R5Handle*) ((nint) bhp + 12), 0, bhu);
+  }
+}
