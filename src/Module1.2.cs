@@ -284,10 +284,10 @@ internal partial class Module1
 	internal static unsafe HandleQ1* GetRequiredQ1(HandleQ1Ptr* pointer)
 	{
 		HandleQ1* handle = *(HandleQ1**)pointer;
-		// A null handle raises -2147467261 through IssueError rather than returning null silently.
+		// A null handle raises -2147467261 through ThrowComError rather than returning null silently.
 		if (handle == null)
 		{
-			IssueError(-2147467261);
+			ThrowComError(-2147467261);
 		}
 		return handle;
 	}
@@ -297,7 +297,7 @@ internal partial class Module1
 		HandleRx* handle = *(HandleRx**)pointer;
 		if (handle == null)
 		{
-			IssueError(-2147467261);
+			ThrowComError(-2147467261);
 		}
 		return handle;
 	}
@@ -307,7 +307,7 @@ internal partial class Module1
 		HandleSi* handle = *(HandleSi**)pointer;
 		if (handle == null)
 		{
-			IssueError(-2147467261);
+			ThrowComError(-2147467261);
 		}
 		return handle;
 	}
@@ -889,7 +889,7 @@ internal partial class Module1
 				*(int*)((byte*)target + 20) = 15;
 				*(int*)((byte*)target + 16) = 0;
 				*(sbyte*)target = 0;
-				AssignSubstring(target, source, 0u, uint.MaxValue);
+				AssignRange(target, source, 0u, uint.MaxValue);
 			}
 			constructed = true;
 		}
@@ -969,7 +969,7 @@ internal partial class Module1
 		{
 			if (target != null)
 			{
-				CopyEntry(target, source);
+				ConstructNavigatorSlot((NavigatorSlot*)target, (NavigatorSlot*)source);
 			}
 			constructed = true;
 		}
@@ -997,7 +997,7 @@ internal partial class Module1
 
 	internal static unsafe void ReleaseItem(ItemHolder* item)
 	{
-		ReleaseBuffer((BufferOwner*)item);
+		ReleaseBufferOwner((BufferOwner*)item);
 	}
 
 	internal static unsafe NodeEntry** GetHeadSecondLink(SlotTable* table)

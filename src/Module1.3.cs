@@ -170,7 +170,7 @@ internal partial class Module1
 	internal static unsafe AnsiString* CopySpanWithOwner(NativeSizedRef* owner, AnsiString* first, AnsiString* last, AnsiString* destination)
 	{
 		Allocator allocator = default(Allocator);
-		return CopySpanToAllocator(first, last, destination, (SlotAllocator*)((byte*)owner + 12), allocator);
+		return UninitializedCopyStrings(first, last, destination, (SlotAllocator*)((byte*)owner + 12), 0, allocator);
 	}
 
 	/// <summary>
@@ -268,7 +268,7 @@ internal partial class Module1
 	internal static unsafe NavigatorSlot* CopyNavigatorSlotsWithOffset(ItemVector* vector, NavigatorSlot* first, NavigatorSlot* last, NavigatorSlot* destination)
 	{
 		Allocator allocator = default(Allocator);
-		return CopySlotsWithAllocator(first, last, destination, (NativeArrayRef*)((byte*)vector + 12), 0, allocator);
+		return UninitializedCopySlots(first, last, destination, (NativeArrayRef*)((byte*)vector + 12), allocator);
 	}
 
 	/// <summary>
@@ -312,13 +312,13 @@ internal partial class Module1
 
 	internal static unsafe IntCell* ResetIntCell(IntCell* cell)
 	{
-		ResetIntHandle((IntHandle*)cell);
+		ClearIntHandle((IntHandle*)cell);
 		return cell;
 	}
 
 	internal static unsafe IntCellB* ResetIntCellB(IntCellB* cell)
 	{
-		ResetIntHandleB((IntHandleB*)cell);
+		ClearIntHandleB((IntHandleB*)cell);
 		return cell;
 	}
 
@@ -647,7 +647,7 @@ internal partial class Module1
 
 	internal static unsafe TreeItemIterator* ResetEh(TreeItemIterator* iterator)
 	{
-		ResetTreeItemHandle((TreeItemHandle*)iterator);
+		ClearTreeItemHandle((TreeItemHandle*)iterator);
 		return iterator;
 	}
 
@@ -698,7 +698,7 @@ internal partial class Module1
 	{
 		if (*(int*)table != 0)
 		{
-			ReleaseNativeEntry((NativeEntry*)table);
+			OrphanEntries((NativeEntry*)table);
 			Allocator allocator = default(Allocator);
 			ClearCellArrayRange((KeyRef*)(*(int*)table), (KeyRef*)(*(int*)((byte*)table + 4)), (NativeStringRef*)((byte*)table + 12), allocator);
 			FreeMemory((void*)(*(int*)table));
@@ -845,18 +845,18 @@ internal partial class Module1
 			uint blockAddress = (uint)(*(int*)first);
 			if (blockAddress != 0u)
 			{
-				StringBlock* block = (StringBlock*)blockAddress;
+				KeyRef.StringBlock* block = (KeyRef.StringBlock*)blockAddress;
 				if (DecrementRefCount((int*)((byte*)block + 8)) == 0 && block != null)
 				{
 					uint wideText = (uint)(*(int*)block);
 					if (wideText != 0u)
 					{
-						FreeWideString(wideText);
+						FreeBstr(wideText);
 					}
 					uint ansiText = (uint)(*(int*)((byte*)block + 4));
 					if (ansiText != 0u)
 					{
-						FreeAnsiBuffer(ansiText);
+						FreeMemory((void*)ansiText);
 					}
 					FreeMemory(block);
 				}
@@ -902,7 +902,7 @@ internal partial class Module1
 		uint blockAddress = (uint)(*(int*)item);
 		if (blockAddress != 0u)
 		{
-			ReleaseBlock((StringBlock*)blockAddress);
+			ReleaseBlock((KeyRef.StringBlock*)blockAddress);
 			*(int*)item = 0;
 		}
 	}
@@ -912,7 +912,7 @@ internal partial class Module1
 		uint blockAddress = (uint)(*(int*)counter);
 		if (blockAddress != 0u)
 		{
-			ReleaseBlock((StringBlock*)blockAddress);
+			ReleaseBlock((KeyRef.StringBlock*)blockAddress);
 			*(int*)counter = 0;
 		}
 	}
@@ -1152,7 +1152,7 @@ internal partial class Module1
 
 	/// <summary>
 	/// The length of text is counted up to its first zero byte, so empty text gives 0. The whole
-	/// span, whose size is read from +16, is compared, and the result is true when CompareAnsi
+	/// span, whose size is read from +16, is compared, and the result is true when CompareRange
 	/// returns non-zero.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -1168,7 +1168,7 @@ internal partial class Module1
 			while (*end != 0);
 		}
 		int length = (int)(end - text);
-		return CompareAnsi(span, 0u, (uint)(*(int*)((byte*)span + 16)), text, (uint)length) != 0;
+		return CompareRange(span, 0u, (uint)(*(int*)((byte*)span + 16)), text, (uint)length) != 0;
 	}
 
 	internal static unsafe void InitPairNodeRef(PairNodeAllocator* allocator, PairNodeRef* target, PairNodeRef* source)

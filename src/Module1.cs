@@ -25,17 +25,19 @@ internal partial class Module1
   }
 
   /// <summary>
-  /// One specific failure code goes through y before the general b path.
+  /// One specific failure code (E_OUTOFMEMORY) raises OutOfMemoryException before the general
+  /// ThrowComError path.
   /// </summary>
   internal static void ThrowIfFailed(int bhp)
   {
     if (bhp == -2147024882)
-      y();
-    b((int) bhp);
+      throw new OutOfMemoryException();
+    ThrowComError((int) bhp);
   }
 
   /// <summary>
-  /// A null handle yields null. Otherwise the text is copied with the length reported by c.
+  /// A null handle yields null. Otherwise the text is copied with the length reported by
+  /// GetBstrByteLength.
   /// </summary>
   internal static unsafe char* GetStringPointer(BstrHandle* bhp)
   {
@@ -44,14 +46,14 @@ internal partial class Module1
       return (char*) 0;
 
     if (bhq != 0u)
-      return a((sbyte*) *(int*)bhp, c((char*) bhq));
+      return AllocBstrBytes((sbyte*) *(int*)bhp, GetBstrByteLength((char*) bhq));
 
-    return a((sbyte*) 0, 0u);
+    return AllocBstrBytes((sbyte*) 0, 0u);
   }
 
   internal static unsafe void ReleaseBstr(BstrHandle* bhp)
   {
-    d((void*) *(int*)bhp);
+    FreeBstr((uint) *(int*)bhp);
     return;
   }
 
@@ -69,7 +71,7 @@ internal partial class Module1
     int bhr = *(int*)bhq;
     *(int*)bhp = bhr;
     if (bhr != 0)
-      a((void*) (bhr + 8));
+      IncrementRefCount((int*) (bhr + 8));
 
     return bhp;
   }
@@ -82,7 +84,7 @@ internal partial class Module1
   /// </summary>
   internal static unsafe KeyRef* CreateAnsi(KeyRef* bhp, sbyte* bhq)
   {
-    KeyRef.StringBlock* bhr = (KeyRef.StringBlock*) axc(12u);
+    KeyRef.StringBlock* bhr = (KeyRef.StringBlock*) AllocateMemory(12u);
     bool bht = false;
 
     KeyRef.StringBlock* bhs;
@@ -93,7 +95,7 @@ internal partial class Module1
       {
         *(int*)((nint) num1 + 4) = 0;
         *(int*)((nint) num1 + 8) = 1;
-        *(int*)num1 = (int) i(bhq);
+        *(int*)num1 = (int) AnsiToBstr(bhq);
         bhs = bhr;
         bht = true;
       }
@@ -106,13 +108,13 @@ internal partial class Module1
     finally
     {
       if (!bht)
-        c((void*) bhr);
+        FreeMemory((void*) bhr);
     }
     *(int*)bhp = (int) bhs;
     // The handle is written before the null check, so after a failed allocation it holds null
     // rather than a stale block.
     if (bhs == (KeyRef.StringBlock*) null)
-      a(-2147024882);
+      ThrowComError(-2147024882);
     return bhp;
   }
 
@@ -122,7 +124,7 @@ internal partial class Module1
   /// </summary>
   internal static unsafe KeyRef* CreateWide(KeyRef* bhp, char* bhq, [MarshalAs(UnmanagedType.U1)] bool bhr)
   {
-    KeyRef.StringBlock* bhs = (KeyRef.StringBlock*) axc(12u);
+    KeyRef.StringBlock* bhs = (KeyRef.StringBlock*) AllocateMemory(12u);
     bool bhw = false;
     KeyRef.StringBlock* bht;
     try
@@ -134,12 +136,12 @@ internal partial class Module1
         *(int*)((nint) num1 + 8) = 1;
         if (bhr && bhq != null)
         {
-          char* bhu = a((sbyte*) bhq, c(bhq));
+          char* bhu = AllocBstrBytes((sbyte*) bhq, GetBstrByteLength(bhq));
           *(int*)num1 = (int) bhu;
           // A failed copy raises here while bhw is still false, so the finally frees the
           // half-built block.
           if (bhu == null)
-            a(-2147024882);
+            ThrowComError(-2147024882);
         }
         else
           *(int*)num1 = (int) bhq;
@@ -155,11 +157,11 @@ internal partial class Module1
     finally
     {
       if (!bhw)
-        c((void*) bhs);
+        FreeMemory((void*) bhs);
     }
     *(int*)bhp = (int) bht;
     if (bht == null)
-      a(-2147024882);
+      ThrowComError(-2147024882);
     return bhp;
   }
 
@@ -194,7 +196,7 @@ internal partial class Module1
       int bhr = *(int*)bhq;
       *(int*)bhp = bhr;
       if (bhr != 0)
-        a((void*) (bhr + 8));
+        IncrementRefCount((int*) (bhr + 8));
     }
     return bhp;
   }
@@ -213,7 +215,7 @@ internal partial class Module1
       {
         KeyRef.StringBlock* bht = (KeyRef.StringBlock*) bhs;
         if (*(int*)((nint) bht + 4) == 0)
-          *(int*)((nint) bht + 4) = (int) bgd((char*) *(int*)bht);
+          *(int*)((nint) bht + 4) = (int) BstrToAnsi((char*) *(int*)bht);
         bhv = (sbyte*) *(int*)((nint) bht + 4);
       }
       else
@@ -227,7 +229,7 @@ internal partial class Module1
       ReleaseBlock((KeyRef.StringBlock*) bhs1);
       *(int*)bhp = 0;
     }
-    KeyRef.StringBlock* bhr = (KeyRef.StringBlock*) axc(12u);
+    KeyRef.StringBlock* bhr = (KeyRef.StringBlock*) AllocateMemory(12u);
     bool bhw = false;
     try
     {
@@ -236,7 +238,7 @@ internal partial class Module1
       {
         *(int*)((nint) num1 + 4) = 0;
         *(int*)((nint) num1 + 8) = 1;
-        *(int*)num1 = (int) i(bhq);
+        *(int*)num1 = (int) AnsiToBstr(bhq);
       }
       else
         bhr = (KeyRef.StringBlock*) null;
@@ -245,11 +247,11 @@ internal partial class Module1
     finally
     {
       if (!bhw)
-        c((void*) bhr);
+        FreeMemory((void*) bhr);
     }
     *(int*)bhp = (int) bhr;
     if (bhr == null)
-      a(-2147024882);
+      ThrowComError(-2147024882);
     return bhp;
   }
 
@@ -259,14 +261,14 @@ internal partial class Module1
   /// </summary>
   internal static unsafe KeyRef* AssignHandle(KeyRef* bhp, KeyRef* bhq)
   {
-    KeyRef.StringBlock* bhs = (KeyRef.StringBlock*) axc(12u);
+    KeyRef.StringBlock* bhs = (KeyRef.StringBlock*) AllocateMemory(12u);
     bool bhu = false;
     KeyRef.StringBlock* bhr;
     try
     {
       if (bhs != (KeyRef.StringBlock*) null)
       {
-        bhr = a(bhs, bhp, bhq);
+        bhr = ConstructJoinedBlock(bhs, bhp, bhq);
         bhu = true;
       }
       else
@@ -278,10 +280,10 @@ internal partial class Module1
     finally
     {
       if (!bhu)
-        c((void*) bhs);
+        FreeMemory((void*) bhs);
     }
     if (bhr == null)
-      a(-2147024882);
+      ThrowComError(-2147024882);
     uint bht = (uint) *(int*)bhp;
     if (bht != 0u)
     {
@@ -305,7 +307,7 @@ internal partial class Module1
     {
       bhr = (KeyRef.StringBlock*) bhq;
       if (*(int*)((nint) bhr + 4) == 0)
-        *(int*)((nint) bhr + 4) = (int) bgd((char*) *(int*)bhr);
+        *(int*)((nint) bhr + 4) = (int) BstrToAnsi((char*) *(int*)bhr);
       bhs = (sbyte*) *(int*)((nint) bhr + 4);
     }
     else
@@ -316,25 +318,25 @@ internal partial class Module1
   [return: MarshalAs(UnmanagedType.U1)]
   internal static unsafe bool AreHandlesEqual(KeyRef* bhp, KeyRef* bhq)
   {
-    return (byte) (axj(bhp, bhq) == 0 ? 1 : 0) != 0;
+    return (byte) (CompareKeys(bhp, bhq) == 0 ? 1 : 0) != 0;
   }
 
   /// <summary>
-  /// b decrements the count at offset 8. The block, its wide text and its narrow cache are freed
-  /// only when the count reaches 0. The remaining count is returned.
+  /// DecrementRefCount decrements the count at offset 8. The block, its wide text and its narrow
+  /// cache are freed only when the count reaches 0. The remaining count is returned.
   /// </summary>
   internal static unsafe uint ReleaseBlock(KeyRef.StringBlock* bhp)
   {
-    uint bhs = (uint) b((int*)((nint) bhp + 8));
+    uint bhs = (uint) DecrementRefCount((int*)((nint) bhp + 8));
     if (bhs == 0u && bhp != null)
     {
       uint bhr = (uint) *(int*)bhp;
       if (bhr != 0u)
-        d((void*) bhr);
+        FreeBstr(bhr);
       uint bhq = (uint) *(int*)((nint) bhp + 4);
       if (bhq != 0u)
-        b((void*) bhq);
-      c((void*) bhp);
+        FreeMemory((void*) bhq);
+      FreeMemory((void*) bhp);
     }
     return bhs;
   }
@@ -345,8 +347,8 @@ internal partial class Module1
   /// </summary>
   internal static unsafe int CompareBlocks(KeyRef.StringBlock* bhp, KeyRef.StringBlock* bhq)
   {
-    uint bhw = a((char*) *(int*)bhp);
-    uint bhu = a((char*) *(int*)bhq);
+    uint bhw = GetBstrLength((char*) *(int*)bhp);
+    uint bhu = GetBstrLength((char*) *(int*)bhq);
     uint bhr = bhw;
     if (bhw > bhu)
       bhr = bhu;
@@ -395,7 +397,7 @@ internal partial class Module1
         break;
       default:
         if (bhr != 3)
-          a(-2147024809);
+          ThrowComError(-2147024809);
         *(short*) bhp = (short) 3;
         *(int*) ((nint) bhp + 8) = bhq;
         break;
@@ -405,7 +407,7 @@ internal partial class Module1
 
   internal static unsafe void ClearVariant(Variant* bhp)
   {
-    a((VariantBase*) bhp);
+    ClearVariantBase((VariantBase*) bhp);
   }
 
   /// <summary>
@@ -450,7 +452,7 @@ internal partial class Module1
 
   internal static unsafe sbyte* CopyBytes(sbyte* bhp, sbyte* bhq, uint bhr)
   {
-    return (sbyte*) a((void*) bhp, (void*) bhq, bhr);
+    return (sbyte*) CopyMemory((void*) bhp, (void*) bhq, bhr);
   }
 
   internal static unsafe int IsUnknownGuid(Guid* bhp)
@@ -465,12 +467,12 @@ internal partial class Module1
 
   internal static unsafe void RegisterCallback()
   {
-    a((delegate*<void>) &ca);
+    RegisterExitCallback((delegate*<void>) &ca);
   }
 
   internal static unsafe void ReleaseRt(rt.a* bhp)
   {
-    d((void*) *(int*)bhp);
+    FreeBstr((uint) *(int*)bhp);
     return;
   }
 
@@ -574,7 +576,7 @@ internal partial class Module1
 
   internal static unsafe void DisposeBr(ComWrapper* bhp)
   {
-    a((ComSlot*) bhp);
+    ReleaseStringListMap((ComSlot*) bhp);
     return;
   }
 
@@ -593,7 +595,7 @@ internal partial class Module1
       bhs = bhq + 8u;
     else
       ThrowIfFailed(-2147024362);
-    bhr1 = (MemoryPool.a*) b(bhs);
+    bhr1 = (MemoryPool.a*) AllocateMemory(bhs);
     if (bhr1 == null)
       return (void*) null;
     *(int*)bhr1 = *(int*)bhp;
@@ -609,7 +611,7 @@ internal partial class Module1
   {
     uint bhq = (uint) *(int*)bhp;
     if (bhq == 0u)
-      a(-2147467261);
+      ThrowComError(-2147467261);
     return (g5*) bhq;
   }
 
@@ -617,7 +619,7 @@ internal partial class Module1
   {
     uint bhq = (uint) *(int*)bhp;
     if (bhq == 0u)
-      a(-2147467261);
+      ThrowComError(-2147467261);
     return (na*) bhq;
   }
 
@@ -630,7 +632,7 @@ internal partial class Module1
   {
     uint bhq = (uint) *(int*)bhp;
     if (bhq == 0u)
-      a(-2147467261);
+      ThrowComError(-2147467261);
     return (ay*) bhq;
   }
 
@@ -638,7 +640,7 @@ internal partial class Module1
   {
     uint bhq = (uint) *(int*)bhp;
     if (bhq == 0u)
-      a(-2147467261);
+      ThrowComError(-2147467261);
     return (kw*) bhq;
   }
 
@@ -657,7 +659,7 @@ internal partial class Module1
     *(int*)((nint) bhp + 20) = 15;
     *(int*)((nint) bhp + 16) = 0;
     *(sbyte*) bhp = (sbyte) 0;
-    b(bhp, bhq, 0u, uint.MaxValue);
+    AssignRange(bhp, bhq, 0u, uint.MaxValue);
     return bhp;
   }
 
@@ -685,7 +687,7 @@ internal partial class Module1
       while ((int) *bhr != 0);
     }
     int num = (int) ((nint) bhr - (nint) bhq);
-    a(bhp, bhq, (uint) num);
+    AssignCounted(bhp, bhq, (uint) num);
     return bhp;
   }
 
@@ -701,7 +703,7 @@ internal partial class Module1
   internal static unsafe void FreeString(AnsiString* bhp)
   {
     if (16u <= (uint) *(int*)((nint) bhp + 20))
-      c((void*) *(int*)bhp);
+      FreeMemory((void*) *(int*)bhp);
     *(int*)((nint) bhp + 20) = 15;
     *(int*)((nint) bhp + 16) = 0;
     *(sbyte*) bhp = (sbyte) 0;
@@ -719,12 +721,12 @@ internal partial class Module1
       while ((int) *bhr != 0);
     }
     int num = (int) ((nint) bhr - (nint) bhq);
-    return a(bhp, bhq, (uint) num);
+    return AssignCounted(bhp, bhq, (uint) num);
   }
 
   /// <summary>
   /// The source's text is read from inline storage or the heap pointer by the capacity rule, then
-  /// handed to d with its length.
+  /// handed to FindCounted with its length.
   /// </summary>
   internal static unsafe uint CopySpan(AnsiString* bhp, AnsiString* bhq, uint bhr)
   {
@@ -734,7 +736,7 @@ internal partial class Module1
       bhs = (sbyte*) *(int*)bhq;
     else
       bhs = (sbyte*) bhq;
-    return (uint) d(bhp, bhs, bhr, bht);
+    return (uint) FindCounted(bhp, bhs, bhr, bht);
   }
 
   internal static unsafe CookieHandle* ResetCookie(CookieHandle* bhp)
@@ -752,7 +754,7 @@ internal partial class Module1
   {
     uint bhq = (uint) *(int*)bhp;
     if (bhq == 0u)
-      a(-2147467261);
+      ThrowComError(-2147467261);
     return (CookieTarget*) bhq;
   }
 
@@ -782,7 +784,7 @@ internal partial class Module1
   {
     uint bhq = (uint) *(int*)bhp;
     if (bhq == 0u)
-      a(-2147467261);
+      ThrowComError(-2147467261);
     return (RbTarget*) bhq;
   }
 
@@ -855,7 +857,7 @@ internal partial class Module1
   {
     uint bhq = (uint) *(int*)bhp;
     if (bhq == 0u)
-      a(-2147467261);
+      ThrowComError(-2147467261);
     return (OfTarget*) bhq;
   }
 
@@ -863,7 +865,7 @@ internal partial class Module1
   {
     uint bhq = (uint) *(int*)bhp;
     if (bhq == 0u)
-      a(-2147467261);
+      ThrowComError(-2147467261);
     return (N3Target*) bhq;
   }
 
@@ -882,7 +884,7 @@ internal partial class Module1
   {
     uint bhq = (uint) *(int*)bhp;
     if (bhq == 0u)
-      a(-2147467261);
+      ThrowComError(-2147467261);
     return (OwTarget*) bhq;
   }
 
@@ -901,7 +903,7 @@ internal partial class Module1
   {
     uint bhq = (uint) *(int*)bhp;
     if (bhq == 0u)
-      a(-2147467261);
+      ThrowComError(-2147467261);
     return (PTarget*) bhq;
   }
 
@@ -909,7 +911,7 @@ internal partial class Module1
   {
     uint bhq = (uint) *(int*)bhp;
     if (bhq == 0u)
-      a(-2147467261);
+      ThrowComError(-2147467261);
     return (LcTarget*) bhq;
   }
 
@@ -921,7 +923,7 @@ internal partial class Module1
 
   internal static unsafe void ReleaseIx(Iterator* bhp)
   {
-    a(bhp);
+    ReleaseHandleVector(bhp);
     return;
   }
 
@@ -941,7 +943,7 @@ internal partial class Module1
   {
     uint bhq = (uint) *(int*)bhp;
     if (bhq == 0u)
-      a(-2147467261);
+      ThrowComError(-2147467261);
     return (PzTarget*) bhq;
   }
 
@@ -998,12 +1000,12 @@ internal partial class Module1
     if ((nint) bhp != (nint) bhq)
     {
       if (16u <= (uint) *(int*)((nint) bhp + 20))
-        c((void*) *(int*)bhp);
+        FreeMemory((void*) *(int*)bhp);
       *(int*)((nint) bhp + 20) = 15;
       *(int*)((nint) bhp + 16) = 0;
       *(sbyte*) bhp = (sbyte) 0;
       if ((uint) *(int*)((nint) bhq + 20) < 16u)
-        a((void*) bhp, (void*) bhq, (uint) (*(int*) ((nint) bhq + 16) + 1));
+        CopyMemory((void*) bhp, (void*) bhq, (uint) (*(int*) ((nint) bhq + 16) + 1));
       else
       {
         *(int*)bhp = *(int*)bhq;
@@ -1019,12 +1021,12 @@ internal partial class Module1
 
   internal static unsafe AnsiString* CloneStringSpan(AnsiString* bhp, AnsiString* bhq)
   {
-    return a(bhp, bhq, 0u, uint.MaxValue);
+    return AppendRange(bhp, bhq, 0u, uint.MaxValue);
   }
 
   internal static unsafe void FreeEv(EvHandle* bhp)
   {
-    c((void*) *(int*)bhp);
+    FreeMemory((void*) *(int*)bhp);
     return;
   }
 
@@ -1041,12 +1043,12 @@ internal partial class Module1
       bhs = (sbyte*) *(int*)bhr;
     else
       bhs = (sbyte*) bhr;
-    return (byte) (a(bhq, 0u, (uint) *(int*)((nint) bhq + 16), bhs, bht) < 0 ? 1 : 0) != (byte) 0;
+    return (byte) (CompareRange(bhq, 0u, (uint) *(int*)((nint) bhq + 16), bhs, bht) < 0 ? 1 : 0) != (byte) 0;
   }
 
   internal static unsafe void FreeM2(M2Handle* bhp)
   {
-    c((void*) *(int*)((nint) bhp + 4));
+    FreeMemory((void*) *(int*)((nint) bhp + 4));
     return;
   }
 
@@ -1068,17 +1070,17 @@ internal partial class Module1
 
   internal static unsafe AnsiString* CopyIntoString(AnsiString* bhp, AnsiString* bhq)
   {
-    return b(bhp, bhq, 0u, uint.MaxValue);
+    return AssignRange(bhp, bhq, 0u, uint.MaxValue);
   }
 
   internal static unsafe AnsiString* AssignSpan(AnsiString* bhp, AnsiString* bhq)
   {
-    return a(bhp, bhq, 0u, uint.MaxValue);
+    return AppendRange(bhp, bhq, 0u, uint.MaxValue);
   }
 
   internal static unsafe void ReleaseK6(K6Handle* bhp, by.K6Block* bhq, uint bhr)
   {
-    c((void*) bhq);
+    FreeMemory((void*) bhq);
   }
 
   internal static unsafe Offset* GetNcOffset(nc.NcBlock* bhp)
@@ -1088,12 +1090,12 @@ internal partial class Module1
 
   internal static unsafe void ReleaseMf(MfHandle* bhp, nc.NcBlock* bhq, uint bhr)
   {
-    c((void*) bhq);
+    FreeMemory((void*) bhq);
   }
 
   internal static unsafe void ReleaseR5(R5Handle* bhp, ValueTarget* bhq, uint bhr)
   {
-    c((void*) bhq);
+    FreeMemory((void*) bhq);
   }
 
   /// <summary>
@@ -1157,7 +1159,7 @@ internal partial class Module1
 
   internal static unsafe Handle8* ReleaseF8(Handle8* bhp)
   {
-    b((NcHandle*) bhp);
+    NextNcNode((NcHandle*) bhp);
     return bhp;
   }
 
@@ -1180,7 +1182,7 @@ internal partial class Module1
   {
     if (*(byte*) ((nint) bhp + 4) != (byte) 0)
     {
-      a((void*) *(int*)bhp);
+      FreeMemory((void*) *(int*)bhp);
       *(sbyte*) ((nint) bhp + 4) = (sbyte) 0;
     }
   }
@@ -1197,13 +1199,13 @@ internal partial class Module1
       bhr = (sbyte*) *(int*)bhq;
     else
       bhr = (sbyte*) bhq;
-    return (byte) (a(bhp, 0u, (uint) *(int*)((nint) bhp + 16), bhr, bhs) == 0 ? 1 : 0) != (byte) 0;
+    return (byte) (CompareRange(bhp, 0u, (uint) *(int*)((nint) bhp + 16), bhr, bhs) == 0 ? 1 : 0) != (byte) 0;
   }
 
   internal static unsafe void InvokeFl(FlagHolder* bhp, Position bhq, Position bhr, Position bhs)
   {
     ByteSpan bht = default (ByteSpan);
-    a(bhp, bhq, bhr, bhs, bht);
+    SetSpanSlotTagged(bhp, bhq, bhr, bhs, bht);
   }
 
   internal static unsafe ValueTarget* ApplyIx(Iterator* bhp, PrHandle bhq, PrHandle bhr, ValueTarget* bhs)
@@ -1211,7 +1213,7 @@ internal partial class Module1
     PrHandle bhv = bhr;
     PrHandle bhw = bhq;
     Allocator bhu = default (Allocator);
-    return a(bhw, bhv, bhs, (R5Handle*) ((nint) bhp + 12), bhu);
+    return CopyNavigatorHandles(bhw, bhv, bhs, (R5Handle*) ((nint) bhp + 12), bhu);
   }
 
   internal static unsafe AnsiString* GetQyString(Offset* bhp)
@@ -1222,6 +1224,6 @@ internal partial class Module1
   internal static unsafe ValueTarget* ApplyIxOo(Iterator* bhp, ValueTarget* bhq, ValueTarget* bhr, ValueTarget* bhs)
   {
     Allocator bhu = default (Allocator);
-    return a(bhq, bhr, bhs, (R5Handle*) ((nint) bhp + 12), 0, bhu);
+    return CopyNavigatorHandles(bhq, bhr, bhs, (R5Handle*) ((nint) bhp + 12), 0, bhu);
   }
 }
