@@ -22,7 +22,7 @@ mono32() { qemu-arm-static -L "$root" "$root/usr/bin/mono-sgen" "$@"; }
 case "${1:-}" in
 test)
 	dotnet build tests/GarvaBex.Tests -c Release
-	mono32 ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe tests/GarvaBex.Tests/bin/Release/net48/GarvaBex.Tests.dll
+	mono32 "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe tests/GarvaBex.Tests/bin/Release/net48/GarvaBex.Tests.dll
 	;;
 example)
 	shift
