@@ -499,12 +499,12 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Same pattern as SetValue2: byte 34 marks the value loaded, and byte 316 is also set.
+	/// Same pattern as SetValue2: byte 34 marks the value loaded, and byte 319 is also set.
 	/// </summary>
 	internal static unsafe int SetValue3(NameTable* table, char* value)
 	{
 		*((byte*)table + 34) = 1;
-		*((byte*)table + 316) = 1;
+		*((byte*)table + 319) = 1;
 		uint current = *(uint*)((byte*)table + 16);
 		if (value != (char*)current)
 		{
