@@ -1,19 +1,42 @@
-using System;
+using System.Collections.Generic;
+using System.Xml;
 
 internal static class ParameterNames
 {
-	internal static System.Xml.XmlDocument GetDocument()
+	private static XmlDocument document;
+
+	/// <summary>
+	/// The one document shared by the program; callers load the ATML document into it.
+	/// </summary>
+	internal static XmlDocument GetDocument()
 	{
-		throw new NotImplementedException();
+		if (document == null)
+		{
+			document = new XmlDocument();
+		}
+		return document;
 	}
 
 	internal static string d()
 	{
-		throw new NotImplementedException();
+		return GetDocument().DocumentElement.Prefix;
 	}
 
-	internal static System.Xml.XmlNamespaceManager e()
+	internal static XmlNamespaceManager e()
 	{
-		throw new NotImplementedException();
+		XmlNamespaceManager manager = new XmlNamespaceManager(GetDocument().NameTable);
+		foreach (KeyValuePair<string, string> pair in GetRootNamespaces())
+		{
+			manager.AddNamespace(pair.Key, pair.Value);
+		}
+		return manager;
+	}
+
+	/// <summary>
+	/// The namespaces in scope on the document element, by prefix ("" for the default one).
+	/// </summary>
+	internal static IDictionary<string, string> GetRootNamespaces()
+	{
+		return GetDocument().DocumentElement.CreateNavigator().GetNamespacesInScope(XmlNamespaceScope.ExcludeXml);
 	}
 }
