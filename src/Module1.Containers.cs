@@ -55,8 +55,8 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Grows as GrowStringVector does, but copies each entry (a new handle to the same navigator)
-	/// and then destroys the old one, because an entry's handle cannot simply move.
+	/// Grows as GrowStringVector does, but as MSVC's vector does for a type it cannot move: each
+	/// entry is copied (a new handle to the same navigator), then the old entries are destroyed.
 	/// </summary>
 	internal static unsafe void GrowItemVector(ItemVector* items, uint count)
 	{
