@@ -28,28 +28,6 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Copies count bytes between ranges that may overlap, as memmove: backwards when the target
-	/// lies after the source. CopyMemory is memcpy, and under Mono it overwrites such a source.
-	/// </summary>
-	internal static unsafe void MoveBytes(sbyte* target, sbyte* source, uint count)
-	{
-		if (target < source)
-		{
-			for (uint index = 0u; index < count; index++)
-			{
-				target[index] = source[index];
-			}
-		}
-		else
-		{
-			for (uint index = count; index != 0u; index--)
-			{
-				target[index - 1u] = source[index - 1u];
-			}
-		}
-	}
-
-	/// <summary>
 	/// When source is target itself the text moves within its own buffer, so MoveBytes copies it.
 	/// </summary>
 	internal static unsafe AnsiString* AssignRange(AnsiString* target, AnsiString* source, uint position, uint count)

@@ -1,6 +1,6 @@
 // Stand-in for the Windows DLL entry points that the native half of the assembly called. It
-// replaces, from the C runtime: malloc, free, operator new and delete, memcpy, atexit and the
-// _com_issue_error of comsupp; from oleaut32: SysAllocString, SysAllocStringByteLen, SysStringLen,
+// replaces, from the C runtime: malloc, free, operator new and delete, memcpy, memmove, atexit and
+// the _com_issue_error of comsupp; from oleaut32: SysAllocString, SysAllocStringByteLen, SysStringLen,
 // SysStringByteLen, SysFreeString, VariantClear and comsupp's ConvertStringToBSTR and
 // ConvertBSTRToString; from kernel32: InterlockedIncrement, InterlockedDecrement and CloseHandle.
 // Memory comes from Marshal.AllocHGlobal; a BSTR is a 4-byte byte-length prefix followed by UTF-16
@@ -29,6 +29,28 @@ internal partial class Module1
 	{
 		Buffer.MemoryCopy(source, target, count, count);
 		return target;
+	}
+
+	/// <summary>
+	/// Copies count bytes between ranges that may overlap, as memmove: backwards when the target
+	/// lies after the source. CopyMemory is memcpy, and under Mono it overwrites such a source.
+	/// </summary>
+	internal static unsafe void MoveBytes(sbyte* target, sbyte* source, uint count)
+	{
+		if (target < source)
+		{
+			for (uint index = 0u; index < count; index++)
+			{
+				target[index] = source[index];
+			}
+		}
+		else
+		{
+			for (uint index = count; index != 0u; index--)
+			{
+				target[index - 1u] = source[index - 1u];
+			}
+		}
 	}
 
 	internal static unsafe int IncrementRefCount(int* count)
