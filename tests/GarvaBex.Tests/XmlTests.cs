@@ -123,6 +123,9 @@ public unsafe class XmlTests
 		text = null;
 		Assert.Equal(0, Module1.GetValue3(table, &text));
 		Assert.True(text == null);
+		Assert.False(Module1.GetFlag319(table));
+		Module1.SetValue3(table, null);
+		Assert.True(Module1.GetFlag319(table));
 		text = (char*)1;
 		Assert.Equal(-2147467261, Module1.GetValue4(table, &text));
 		Module1.FreeBstr(*(uint*)((byte*)table + 12));
