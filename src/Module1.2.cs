@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Resources;
 using System.Runtime.InteropServices;
+using System.Security;
 using System.Windows.Forms;
 using System.Windows.Forms.VisualStyles;
 using System.Xml;
@@ -694,8 +695,8 @@ internal partial class Module1
 			string id;
 			while (xpathNodeIterator.MoveNext())
 			{
-				name = node.GetAttribute(XmlNames.bk, "");
-				id = node.GetAttribute(XmlNames.bo, "");
+				name = SecurityElement.Escape(node.GetAttribute(XmlNames.bk, ""));
+				id = SecurityElement.Escape(node.GetAttribute(XmlNames.bo, ""));
 				text = string.Concat(new string[]
 				{
 					text,

@@ -85,6 +85,8 @@ public unsafe class XmlTests
 		Assert.Equal(3, parts.Length);
 		Assert.Matches("^<p:k[^>]*>1</p:k>\n</at>\n$", parts[1]);
 		Assert.Matches("^<p:k[^>]*>2</p:k>\n</at>\n$", parts[2]);
+		text = Module1.GetNodeXml(null, Module1.CreateNavigatorFromXml(null, "<p:at bo='&quot;' bk='a&amp;&lt;b'><p:k/></p:at>"));
+		Assert.StartsWith("<at ID=\"&quot;\" name=\"a&amp;&lt;b\">\n", text);
 	}
 
 	[Fact]
