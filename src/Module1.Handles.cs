@@ -1,10 +1,7 @@
 using System;
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
-using System.Drawing.Printing;
-using System.Windows.Forms;
 using System.Xml.XPath;
 
 internal partial class Module1

@@ -1,14 +1,8 @@
 using System;
-using System.Linq;
-using System.Resources;
 using System.Runtime.InteropServices;
 using System.Security;
-using System.Windows.Forms;
-using System.Windows.Forms.VisualStyles;
 using System.Xml;
 using System.Xml.XPath;
-
-using Microsoft.VisualC;
 
 internal partial class Module1
 {
