@@ -8,17 +8,13 @@ internal partial class Module1
 {
   internal static unsafe void NoOp(void* bhp, void* bhq)
   {
-    return;
   }
 
   internal static unsafe int GuidsEqual(Guid* bhp, Guid* bhq)
   {
-    int bhr;
     if (*(int*)bhp == *(int*)bhq && *(int*)((nint)bhp + 4) == *(int*)((nint)bhq + 4) && *(int*)((nint)bhp + 8) == *(int*)((nint)bhq + 8) && *(int*)((nint)bhp + 12) == *(int*)((nint)bhq + 12))
-      bhr = 1;
-    else
-      bhr = 0;
-    return (int) bhr;
+      return 1;
+    return 0;
   }
 
   /// <summary>
@@ -29,7 +25,7 @@ internal partial class Module1
   {
     if (bhp == -2147024882)
       throw new OutOfMemoryException();
-    ThrowComError((int) bhp);
+    ThrowComError(bhp);
   }
 
   /// <summary>
@@ -39,7 +35,7 @@ internal partial class Module1
   internal static unsafe char* GetStringPointer(BstrHandle* bhp)
   {
     uint bhq = (uint) *(int*)bhp;
-    if ((byte) (bhq == 0u ? 1 : 0) != 0)
+    if (bhq == 0u)
       return (char*) 0;
 
     if (bhq != 0u)
@@ -51,7 +47,6 @@ internal partial class Module1
   internal static unsafe void ReleaseBstr(BstrHandle* bhp)
   {
     FreeBstr((uint) *(int*)bhp);
-    return;
   }
 
   internal static unsafe KeyRef* ResetHandle(KeyRef* bhp)
@@ -87,30 +82,29 @@ internal partial class Module1
     KeyRef.StringBlock* bhs;
     try
     {
-      KeyRef.StringBlock* num1 = bhr;
-      if (num1 != (KeyRef.StringBlock*) null)
+      if (bhr != null)
       {
-        *(int*)((nint) num1 + 4) = 0;
-        *(int*)((nint) num1 + 8) = 1;
-        *(int*)num1 = (int) AnsiToBstr(bhq);
+        *(int*)((nint) bhr + 4) = 0;
+        *(int*)((nint) bhr + 8) = 1;
+        *(int*)bhr = (int) AnsiToBstr(bhq);
         bhs = bhr;
         bht = true;
       }
       else
       {
-        bhs = (KeyRef.StringBlock*) null;
+        bhs = null;
         bht = true;
       }
     }
     finally
     {
       if (!bht)
-        FreeMemory((void*) bhr);
+        FreeMemory(bhr);
     }
     *(int*)bhp = (int) bhs;
     // The handle is written before the null check, so after a failed allocation it holds null
     // rather than a stale block.
-    if (bhs == (KeyRef.StringBlock*) null)
+    if (bhs == null)
       ThrowComError(-2147024882);
     return bhp;
   }
@@ -126,35 +120,34 @@ internal partial class Module1
     KeyRef.StringBlock* bht;
     try
     {
-      KeyRef.StringBlock* num1 = bhs;
-      if (num1 != (KeyRef.StringBlock*) null)
+      if (bhs != null)
       {
-        *(int*)((nint) num1 + 4) = 0;
-        *(int*)((nint) num1 + 8) = 1;
+        *(int*)((nint) bhs + 4) = 0;
+        *(int*)((nint) bhs + 8) = 1;
         if (bhr && bhq != null)
         {
           char* bhu = AllocBstrBytes((sbyte*) bhq, GetBstrByteLength(bhq));
-          *(int*)num1 = (int) bhu;
+          *(int*)bhs = (int) bhu;
           // A failed copy raises here while bhw is still false, so the finally frees the
           // half-built block.
           if (bhu == null)
             ThrowComError(-2147024882);
         }
         else
-          *(int*)num1 = (int) bhq;
+          *(int*)bhs = (int) bhq;
         bht = bhs;
         bhw = true;
       }
       else
       {
-        bht = (KeyRef.StringBlock*) null;
+        bht = null;
         bhw = true;
       }
     }
     finally
     {
       if (!bhw)
-        FreeMemory((void*) bhs);
+        FreeMemory(bhs);
     }
     *(int*)bhp = (int) bht;
     if (bht == null)
@@ -173,7 +166,6 @@ internal partial class Module1
       ReleaseBlock((KeyRef.StringBlock*) bhq);
       *(int*)bhp = 0;
     }
-    return;
   }
 
   /// <summary>
@@ -182,7 +174,7 @@ internal partial class Module1
   /// </summary>
   internal static unsafe KeyRef* MoveHandle(KeyRef* bhp, KeyRef* bhq)
   {
-    if ((nint) bhp != (nint) bhq)
+    if (bhp != bhq)
     {
       uint bhs = (uint) *(int*)bhp;
       if (bhs != 0u)
@@ -216,8 +208,8 @@ internal partial class Module1
         bhv = (sbyte*) *(int*)((nint) bht + 4);
       }
       else
-        bhv = (sbyte*) null;
-      if ((nint) bhv == (nint) bhq)
+        bhv = null;
+      if (bhv == bhq)
         return bhp;
     }
     uint bhs1 = (uint) *(int*)bhp;
@@ -230,21 +222,20 @@ internal partial class Module1
     bool bhw = false;
     try
     {
-      KeyRef.StringBlock* num1 = bhr;
-      if (num1 != (KeyRef.StringBlock*) null)
+      if (bhr != null)
       {
-        *(int*)((nint) num1 + 4) = 0;
-        *(int*)((nint) num1 + 8) = 1;
-        *(int*)num1 = (int) AnsiToBstr(bhq);
+        *(int*)((nint) bhr + 4) = 0;
+        *(int*)((nint) bhr + 8) = 1;
+        *(int*)bhr = (int) AnsiToBstr(bhq);
       }
       else
-        bhr = (KeyRef.StringBlock*) null;
+        bhr = null;
       bhw = true;
     }
     finally
     {
       if (!bhw)
-        FreeMemory((void*) bhr);
+        FreeMemory(bhr);
     }
     *(int*)bhp = (int) bhr;
     if (bhr == null)
@@ -263,21 +254,21 @@ internal partial class Module1
     KeyRef.StringBlock* bhr;
     try
     {
-      if (bhs != (KeyRef.StringBlock*) null)
+      if (bhs != null)
       {
         bhr = ConstructJoinedBlock(bhs, bhp, bhq);
         bhu = true;
       }
       else
       {
-        bhr = (KeyRef.StringBlock*) null;
+        bhr = null;
         bhu = true;
       }
     }
     finally
     {
       if (!bhu)
-        FreeMemory((void*) bhs);
+        FreeMemory(bhs);
     }
     if (bhr == null)
       ThrowComError(-2147024882);
@@ -308,14 +299,14 @@ internal partial class Module1
       bhs = (sbyte*) *(int*)((nint) bhr + 4);
     }
     else
-      bhs = (sbyte*) null;
+      bhs = null;
     return bhs;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
   internal static unsafe bool AreHandlesEqual(KeyRef* bhp, KeyRef* bhq)
   {
-    return (byte) (CompareKeys(bhp, bhq) == 0 ? 1 : 0) != 0;
+    return CompareKeys(bhp, bhq) == 0;
   }
 
   /// <summary>
@@ -333,7 +324,7 @@ internal partial class Module1
       uint bhq = (uint) *(int*)((nint) bhp + 4);
       if (bhq != 0u)
         FreeMemory((void*) bhq);
-      FreeMemory((void*) bhp);
+      FreeMemory(bhp);
     }
     return bhs;
   }
@@ -355,13 +346,12 @@ internal partial class Module1
     {
       while (true)
       {
-        uint num1 = bhr - 1u;
-        bhr = num1;
+        bhr--;
         ushort num2 = *(ushort*)bht;
         ushort num3 = *(ushort*)bhs;
         bhs = (char*) ((nint) bhs + 2);
         bht = (char*) ((nint) bht + 2);
-        if ((int) num2 != (int) num3)
+        if (num2 != num3)
           return (int) *(ushort*) ((nint) bht - 2) - (int) *(ushort*) ((nint) bhs - 2);
         if (bhr == 0u)
           break;
@@ -381,21 +371,20 @@ internal partial class Module1
     switch (bhr)
     {
       case 10:
-        *(short*) bhp = (short) 10;
+        *(short*) bhp = 10;
         *(int*) ((nint) bhp + 8) = bhq;
         break;
       case 11:
-        *(short*) bhp = (short) 11;
+        *(short*) bhp = 11;
         int num = -1;
         if (bhq == 0)
           num = ~num;
-        short num2 = (short) num;
-        *(short*) ((nint) bhp + 8) = num2;
+        *(short*) ((nint) bhp + 8) = (short) num;
         break;
       default:
         if (bhr != 3)
           ThrowComError(-2147024809);
-        *(short*) bhp = (short) 3;
+        *(short*) bhp = 3;
         *(int*) ((nint) bhp + 8) = bhq;
         break;
     }
@@ -425,41 +414,37 @@ internal partial class Module1
       int bhx = (int) ((nint) bhp - (nint) bhq);
       while (true)
       {
-        if ((uint) num1 < (uint) num2)
+        if (num1 < num2)
         {
           bhv = -1;
           break;
         }
-        if ((uint) num1 > (uint) num2)
+        if (num1 > num2)
         {
           bhv = 1;
           break;
         }
         if (bhw == 1u)
           break;
-        uint num = bhw - 1u;
-        bhw = num;
+        bhw--;
         bhu = (sbyte*) ((nint) bhu + 1);
         num1 = *(byte*) (bhx + (nint) bhu);
         num2 = *(byte*) bhu;
       }
     }
-    return (int) bhv;
+    return bhv;
   }
 
   internal static unsafe sbyte* CopyBytes(sbyte* bhp, sbyte* bhq, uint bhr)
   {
-    return (sbyte*) CopyMemory((void*) bhp, (void*) bhq, bhr);
+    return (sbyte*) CopyMemory(bhp, bhq, bhr);
   }
 
   internal static unsafe int IsUnknownGuid(Guid* bhp)
   {
-    int bhq;
     if (*(int*)bhp == 0 && *(int*)((nint) bhp + 4) == 0 && *(int*)((nint) bhp + 8) == 192 && *(int*)((nint) bhp + 12) == 1174405120)
-      bhq = 1;
-    else
-      bhq = 0;
-    return (int) bhq;
+      return 1;
+    return 0;
   }
 
   internal static unsafe void RegisterCallback()
@@ -470,7 +455,6 @@ internal partial class Module1
   internal static unsafe void ReleaseRt(rt.a* bhp)
   {
     FreeBstr((uint) *(int*)bhp);
-    return;
   }
 
   /// <summary>
@@ -480,85 +464,78 @@ internal partial class Module1
   [return: MarshalAs(UnmanagedType.U1)]
   internal static unsafe bool GetFlag40(ComObjectState* bhp)
   {
-    return *(byte*) ((nint) bhp + 40) != (byte) 0;
+    return *(byte*) ((nint) bhp + 40) != 0;
   }
 
   internal static unsafe void SetFlag40(ComObjectState* bhp, [MarshalAs(UnmanagedType.U1)] bool bhq)
   {
     *(bool*) ((nint) bhp + 40) = bhq;
-    return;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
   internal static unsafe bool GetFlag41(ComObjectState* bhp)
   {
-    return *(byte*) ((nint) bhp + 41) != (byte) 0;
+    return *(byte*) ((nint) bhp + 41) != 0;
   }
 
   internal static unsafe void SetFlag41(ComObjectState* bhp, [MarshalAs(UnmanagedType.U1)] bool bhq)
   {
     *(bool*) ((nint) bhp + 41) = bhq;
-    return;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
   internal static unsafe bool GetFlag42(ComObjectState* bhp)
   {
-    return *(byte*) ((nint) bhp + 42) != (byte) 0;
+    return *(byte*) ((nint) bhp + 42) != 0;
   }
 
   internal static unsafe void SetFlag42(ComObjectState* bhp, [MarshalAs(UnmanagedType.U1)] bool bhq)
   {
     *(bool*) ((nint) bhp + 42) = bhq;
-    return;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
   internal static unsafe bool GetFlag43(ComObjectState* bhp)
   {
-    return *(byte*) ((nint) bhp + 43) != (byte) 0;
+    return *(byte*) ((nint) bhp + 43) != 0;
   }
 
   internal static unsafe void SetFlag43(ComObjectState* bhp, [MarshalAs(UnmanagedType.U1)] bool bhq)
   {
     *(bool*) ((nint) bhp + 43) = bhq;
-    return;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
   internal static unsafe bool GetFlag44(ComObjectState* bhp)
   {
-    return *(byte*) ((nint) bhp + 44) != (byte) 0;
+    return *(byte*) ((nint) bhp + 44) != 0;
   }
 
   internal static unsafe void SetFlag44(ComObjectState* bhp, [MarshalAs(UnmanagedType.U1)] bool bhq)
   {
     *(bool*) ((nint) bhp + 44) = bhq;
-    return;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
   internal static unsafe bool GetFlag45(ComObjectState* bhp)
   {
-    return *(byte*) ((nint) bhp + 45) != (byte) 0;
+    return *(byte*) ((nint) bhp + 45) != 0;
   }
 
   internal static unsafe void SetFlag45(ComObjectState* bhp, [MarshalAs(UnmanagedType.U1)] bool bhq)
   {
     *(bool*) ((nint) bhp + 45) = bhq;
-    return;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
   internal static unsafe bool GetFlag46(ComObjectState* bhp)
   {
-    return *(byte*) ((nint) bhp + 46) != (byte) 0;
+    return *(byte*) ((nint) bhp + 46) != 0;
   }
 
   internal static unsafe void SetFlag46(ComObjectState* bhp, [MarshalAs(UnmanagedType.U1)] bool bhq)
   {
     *(bool*) ((nint) bhp + 46) = bhq;
-    return;
   }
 
   internal static unsafe FlagHolder* GetInnerHandle(ComObjectState* bhp)
@@ -574,7 +551,6 @@ internal partial class Module1
   internal static unsafe void DisposeBr(ComWrapper* bhp)
   {
     ReleaseStringListMap((ComSlot*) bhp);
-    return;
   }
 
   /// <summary>
@@ -585,7 +561,7 @@ internal partial class Module1
   internal static unsafe void* AllocateBlock(MemoryPool* bhp, uint bhq)
   {
     MemoryPool.a* bhr1;
-    uint bhs = default (uint);
+    uint bhs = 0;
     // This keeps bhq + 8 from wrapping around. Wrapping would allocate a block smaller than
     // requested.
     if (uint.MaxValue - bhq >= 8u)
@@ -594,7 +570,7 @@ internal partial class Module1
       ThrowIfFailed(-2147024362);
     bhr1 = (MemoryPool.a*) AllocateMemory(bhs);
     if (bhr1 == null)
-      return (void*) null;
+      return null;
     *(int*)bhr1 = *(int*)bhp;
     *(int*)bhp = (int) bhr1;
     return (void*) ((nint) bhr1 + 8);
@@ -655,7 +631,7 @@ internal partial class Module1
   {
     *(int*)((nint) bhp + 20) = 15;
     *(int*)((nint) bhp + 16) = 0;
-    *(sbyte*) bhp = (sbyte) 0;
+    *(sbyte*) bhp = 0;
     AssignRange(bhp, bhq, 0u, uint.MaxValue);
     return bhp;
   }
@@ -664,7 +640,7 @@ internal partial class Module1
   {
     *(int*)((nint) bhp + 20) = 15;
     *(int*)((nint) bhp + 16) = 0;
-    *(sbyte*) bhp = (sbyte) 0;
+    *(sbyte*) bhp = 0;
     return bhp;
   }
 
@@ -672,16 +648,16 @@ internal partial class Module1
   {
     *(int*)((nint) bhp + 20) = 15;
     *(int*)((nint) bhp + 16) = 0;
-    *(sbyte*) bhp = (sbyte) 0;
+    *(sbyte*) bhp = 0;
     // A hand-rolled length scan. An empty string gives length 0 and copies nothing.
     sbyte* bhr = bhq;
-    if ((int) *bhq != 0)
+    if (*bhq != 0)
     {
       do
       {
         bhr = (sbyte*) ((nint) bhr + 1);
       }
-      while ((int) *bhr != 0);
+      while (*bhr != 0);
     }
     int num = (int) ((nint) bhr - (nint) bhq);
     AssignCounted(bhp, bhq, (uint) num);
@@ -703,19 +679,19 @@ internal partial class Module1
       FreeMemory((void*) *(int*)bhp);
     *(int*)((nint) bhp + 20) = 15;
     *(int*)((nint) bhp + 16) = 0;
-    *(sbyte*) bhp = (sbyte) 0;
+    *(sbyte*) bhp = 0;
   }
 
   internal static unsafe AnsiString* SetAnsiCopy(AnsiString* bhp, sbyte* bhq)
   {
     sbyte* bhr = bhq;
-    if ((int) *bhq != 0)
+    if (*bhq != 0)
     {
       do
       {
         bhr = (sbyte*) ((nint) bhr + 1);
       }
-      while ((int) *bhr != 0);
+      while (*bhr != 0);
     }
     int num = (int) ((nint) bhr - (nint) bhq);
     return AssignCounted(bhp, bhq, (uint) num);
@@ -758,12 +734,7 @@ internal partial class Module1
   [return: MarshalAs(UnmanagedType.U1)]
   internal static unsafe bool HasCookie(CookieHandle* bhp)
   {
-    int num;
-    if (*(int*)bhp == 0)
-      num = 0;
-    else
-      num = 1;
-    return (byte) num != (byte) 0;
+    return *(int*)bhp != 0;
   }
 
   internal static unsafe RbHandle* ResetRb(RbHandle* bhp)
@@ -790,7 +761,7 @@ internal partial class Module1
   /// </summary>
   internal static unsafe int TrySetTrue(OutFlag* bhp, uint* bhq)
   {
-    if (bhq == (uint*) null)
+    if (bhq == null)
       return -2147467261;
     *(int*)bhq = 1;
     return 0;
@@ -888,12 +859,7 @@ internal partial class Module1
   [return: MarshalAs(UnmanagedType.U1)]
   internal static unsafe bool HasOw(OwHandle* bhp)
   {
-    int num;
-    if (*(int*)bhp == 0)
-      num = 0;
-    else
-      num = 1;
-    return (byte) num != (byte) 0;
+    return *(int*)bhp != 0;
   }
 
   internal static unsafe PTarget* GetRequiredP(PHandle* bhp)
@@ -921,7 +887,6 @@ internal partial class Module1
   internal static unsafe void ReleaseIx(Iterator* bhp)
   {
     ReleaseHandleVector(bhp);
-    return;
   }
 
   internal static unsafe ValueCursor* CopyIxValue(Iterator* bhp, ValueCursor* bhq)
@@ -952,7 +917,7 @@ internal partial class Module1
   [return: MarshalAs(UnmanagedType.U1)]
   internal static unsafe bool NotEqualF8(Handle8* bhp, Handle8* bhq)
   {
-    return (byte) ((byte) (*(int*) bhp == *(int*) bhq ? 1 : 0) == (byte) 0 ? 1 : 0) != (byte) 0;
+    return *(int*) bhp != *(int*) bhq;
   }
 
   internal static unsafe ValueTarget* GetOoHandle(ValueCursor* bhp)
@@ -972,7 +937,7 @@ internal partial class Module1
   [return: MarshalAs(UnmanagedType.U1)]
   internal static unsafe bool NotEqualPr(PrHandle* bhp, PrHandle* bhq)
   {
-    return (byte) ((byte) (*(int*) bhp == *(int*) bhq ? 1 : 0) == (byte) 0 ? 1 : 0) != (byte) 0;
+    return *(int*) bhp != *(int*) bhq;
   }
 
   internal static unsafe AnsiString* GetFzString(Position* bhp)
@@ -983,7 +948,7 @@ internal partial class Module1
   [return: MarshalAs(UnmanagedType.U1)]
   internal static unsafe bool NotEqualFz(Position* bhp, Position* bhq)
   {
-    return (byte) ((byte) (*(int*) bhp == *(int*) bhq ? 1 : 0) == (byte) 0 ? 1 : 0) != (byte) 0;
+    return *(int*) bhp != *(int*) bhq;
   }
 
   /// <summary>
@@ -994,15 +959,15 @@ internal partial class Module1
   {
     // When the source and destination are the same string, the string is left untouched. Otherwise
     // it would free its own text first.
-    if ((nint) bhp != (nint) bhq)
+    if (bhp != bhq)
     {
       if (16u <= (uint) *(int*)((nint) bhp + 20))
         FreeMemory((void*) *(int*)bhp);
       *(int*)((nint) bhp + 20) = 15;
       *(int*)((nint) bhp + 16) = 0;
-      *(sbyte*) bhp = (sbyte) 0;
+      *(sbyte*) bhp = 0;
       if ((uint) *(int*)((nint) bhq + 20) < 16u)
-        CopyMemory((void*) bhp, (void*) bhq, (uint) (*(int*) ((nint) bhq + 16) + 1));
+        CopyMemory(bhp, bhq, (uint) (*(int*) ((nint) bhq + 16) + 1));
       else
       {
         *(int*)bhp = *(int*)bhq;
@@ -1024,7 +989,6 @@ internal partial class Module1
   internal static unsafe void FreeEv(EvHandle* bhp)
   {
     FreeMemory((void*) *(int*)bhp);
-    return;
   }
 
   /// <summary>
@@ -1040,13 +1004,12 @@ internal partial class Module1
       bhs = (sbyte*) *(int*)bhr;
     else
       bhs = (sbyte*) bhr;
-    return (byte) (CompareRange(bhq, 0u, (uint) *(int*)((nint) bhq + 16), bhs, bht) < 0 ? 1 : 0) != (byte) 0;
+    return CompareRange(bhq, 0u, (uint) *(int*)((nint) bhq + 16), bhs, bht) < 0;
   }
 
   internal static unsafe void FreeM2(M2Handle* bhp)
   {
     FreeMemory((void*) *(int*)((nint) bhp + 4));
-    return;
   }
 
   internal static unsafe AnsiString* GetNcString(nc.NcBlock* bhp)
@@ -1057,7 +1020,7 @@ internal partial class Module1
   [return: MarshalAs(UnmanagedType.U1)]
   internal static unsafe bool EqualF8(Handle8* bhp, Handle8* bhq)
   {
-    return (byte) (*(int*) bhp == *(int*) bhq ? 1 : 0) != (byte) 0;
+    return *(int*) bhp == *(int*) bhq;
   }
 
   internal static unsafe nc.NcBlock* GetH6Handle(NcHandle* bhp)
@@ -1077,7 +1040,7 @@ internal partial class Module1
 
   internal static unsafe void ReleaseK6(K6Handle* bhp, by.K6Block* bhq, uint bhr)
   {
-    FreeMemory((void*) bhq);
+    FreeMemory(bhq);
   }
 
   internal static unsafe Offset* GetNcOffset(nc.NcBlock* bhp)
@@ -1087,12 +1050,12 @@ internal partial class Module1
 
   internal static unsafe void ReleaseMf(MfHandle* bhp, nc.NcBlock* bhq, uint bhr)
   {
-    FreeMemory((void*) bhq);
+    FreeMemory(bhq);
   }
 
   internal static unsafe void ReleaseR5(R5Handle* bhp, ValueTarget* bhq, uint bhr)
   {
-    FreeMemory((void*) bhq);
+    FreeMemory(bhq);
   }
 
   /// <summary>
@@ -1177,10 +1140,10 @@ internal partial class Module1
   /// </summary>
   internal static unsafe void ReleaseR6(R6Handle* bhp)
   {
-    if (*(byte*) ((nint) bhp + 4) != (byte) 0)
+    if (*(byte*) ((nint) bhp + 4) != 0)
     {
       FreeMemory((void*) *(int*)bhp);
-      *(sbyte*) ((nint) bhp + 4) = (sbyte) 0;
+      *(sbyte*) ((nint) bhp + 4) = 0;
     }
   }
 
@@ -1196,7 +1159,7 @@ internal partial class Module1
       bhr = (sbyte*) *(int*)bhq;
     else
       bhr = (sbyte*) bhq;
-    return (byte) (CompareRange(bhp, 0u, (uint) *(int*)((nint) bhp + 16), bhr, bhs) == 0 ? 1 : 0) != (byte) 0;
+    return CompareRange(bhp, 0u, (uint) *(int*)((nint) bhp + 16), bhr, bhs) == 0;
   }
 
   internal static unsafe void InvokeFl(FlagHolder* bhp, Position bhq, Position bhr, Position bhs)
@@ -1207,10 +1170,8 @@ internal partial class Module1
 
   internal static unsafe ValueTarget* ApplyIx(Iterator* bhp, PrHandle bhq, PrHandle bhr, ValueTarget* bhs)
   {
-    PrHandle bhv = bhr;
-    PrHandle bhw = bhq;
     Allocator bhu = default (Allocator);
-    return CopyNavigatorHandles(bhw, bhv, bhs, (R5Handle*) ((nint) bhp + 12), bhu);
+    return CopyNavigatorHandles(bhq, bhr, bhs, (R5Handle*) ((nint) bhp + 12), bhu);
   }
 
   internal static unsafe AnsiString* GetQyString(Offset* bhp)
