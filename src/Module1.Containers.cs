@@ -226,7 +226,7 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe void ReleaseStringListMap(ComSlot* map)
 	{
-		DestroyStringListSubtree(map, *GetHcSlot(map));
+		DestroyStringListSubtree(map, *StringListRoot(map));
 		FreeMemory(*(void**)((byte*)map + 4));
 		*(int*)((byte*)map + 4) = 0;
 		*(int*)((byte*)map + 8) = 0;
@@ -239,18 +239,18 @@ internal partial class Module1
 	internal static unsafe void DestroyStringListSubtree(ComSlot* map, nc.NcBlock* node)
 	{
 		nc.NcBlock* current = node;
-		if (*GetNcByte57(node) == 0)
+		if (*NodeIsNil(node) == 0)
 		{
 			do
 			{
-				DestroyStringListSubtree(map, *GetNcSlot2(current));
-				current = *CastNcHandle(current);
+				DestroyStringListSubtree(map, *NodeRight(current));
+				current = *NodeLeft(current);
 				ReleaseStringVector((NativeSizedRef*)((byte*)node + 40));
-				FreeString(GetNcString(node));
+				FreeString(NodeKey(node));
 				FreeMemory(node);
 				node = current;
 			}
-			while (*GetNcByte57(current) == 0);
+			while (*NodeIsNil(current) == 0);
 		}
 	}
 
@@ -258,28 +258,28 @@ internal partial class Module1
 	/// The in-order successor: the leftmost node of the right subtree, or else the first ancestor
 	/// reached from its left. The last node steps to the head; the head itself does not move.
 	/// </summary>
-	internal static unsafe void NextNcNode(NcHandle* iterator)
+	internal static unsafe void NextStringListNode(NcHandle* iterator)
 	{
-		nc.NcBlock* node = GetH6Handle(iterator);
-		if (*GetNcByte57(node) != 0)
+		nc.NcBlock* node = ReadStringListNodePtr(iterator);
+		if (*NodeIsNil(node) != 0)
 		{
 			return;
 		}
-		nc.NcBlock* next = *GetNcSlot2(node);
-		if (*GetNcByte57(next) == 0)
+		nc.NcBlock* next = *NodeRight(node);
+		if (*NodeIsNil(next) == 0)
 		{
-			while (*GetNcByte57(*CastNcHandle(next)) == 0)
+			while (*NodeIsNil(*NodeLeft(next)) == 0)
 			{
-				next = *CastNcHandle(next);
+				next = *NodeLeft(next);
 			}
 		}
 		else
 		{
-			next = *GetNcSlot1(node);
-			while (*GetNcByte57(next) == 0 && node == *GetNcSlot2(next))
+			next = *NodeParent(node);
+			while (*NodeIsNil(next) == 0 && node == *NodeRight(next))
 			{
 				node = next;
-				next = *GetNcSlot1(node);
+				next = *NodeParent(node);
 			}
 		}
 		*(int*)iterator = (int)next;

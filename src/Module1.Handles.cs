@@ -452,7 +452,7 @@ internal partial class Module1
     RegisterExitCallback((delegate*<void>) &ca);
   }
 
-  internal static unsafe void ReleaseRt(rt.a* bhp)
+  internal static unsafe void ReleaseBstr(rt.a* bhp)
   {
     FreeBstr((uint) *(int*)bhp);
   }
@@ -548,7 +548,7 @@ internal partial class Module1
     return (OwnerHandle*) *(int*) ((nint) bhp + 32);
   }
 
-  internal static unsafe void DisposeBr(ComWrapper* bhp)
+  internal static unsafe void DisposeStringListMap(ComWrapper* bhp)
   {
     ReleaseStringListMap((ComSlot*) bhp);
   }
@@ -842,7 +842,7 @@ internal partial class Module1
     return (CvTarget*) *(int*) bhp;
   }
 
-  internal static unsafe uint IncrementK7(RefCounter* bhp)
+  internal static unsafe uint IncrementRefCounter(RefCounter* bhp)
   {
     *(int*)((nint) bhp + 4) = *(int*)((nint) bhp + 4) + 1;
     return (uint) *(int*)((nint) bhp + 4);
@@ -884,18 +884,18 @@ internal partial class Module1
     return bhq;
   }
 
-  internal static unsafe void ReleaseIx(Iterator* bhp)
+  internal static unsafe void DisposeHandleVector(Iterator* bhp)
   {
     ReleaseHandleVector(bhp);
   }
 
-  internal static unsafe ValueCursor* CopyIxValue(Iterator* bhp, ValueCursor* bhq)
+  internal static unsafe ValueCursor* ReadHandleVectorBegin(Iterator* bhp, ValueCursor* bhq)
   {
     *(int*)bhq = *(int*)bhp;
     return bhq;
   }
 
-  internal static unsafe ValueCursor* ReadIxValue(Iterator* bhp, ValueCursor* bhq)
+  internal static unsafe ValueCursor* ReadHandleVectorEnd(Iterator* bhp, ValueCursor* bhq)
   {
     *(int*)bhq = *(int*)((nint) bhp + 4);
     return bhq;
@@ -915,12 +915,12 @@ internal partial class Module1
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static unsafe bool NotEqualF8(Handle8* bhp, Handle8* bhq)
+  internal static unsafe bool StringListIteratorNotEquals(Handle8* bhp, Handle8* bhq)
   {
     return *(int*) bhp != *(int*) bhq;
   }
 
-  internal static unsafe ValueTarget* GetOoHandle(ValueCursor* bhp)
+  internal static unsafe ValueTarget* ReadValueCursor(ValueCursor* bhp)
   {
     return (ValueTarget*) *(int*) bhp;
   }
@@ -928,7 +928,7 @@ internal partial class Module1
   /// <summary>
   /// Steps forward by 4 bytes, one 32-bit slot.
   /// </summary>
-  internal static unsafe ValueCursor* AdvanceOg(ValueCursor* bhp)
+  internal static unsafe ValueCursor* AdvanceValueCursor(ValueCursor* bhp)
   {
     *(int*)bhp = *(int*)bhp + 4;
     return bhp;
@@ -1012,18 +1012,18 @@ internal partial class Module1
     FreeMemory((void*) *(int*)((nint) bhp + 4));
   }
 
-  internal static unsafe AnsiString* GetNcString(nc.NcBlock* bhp)
+  internal static unsafe AnsiString* NodeKey(nc.NcBlock* bhp)
   {
     return (AnsiString*) ((nint) bhp + 12);
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static unsafe bool EqualF8(Handle8* bhp, Handle8* bhq)
+  internal static unsafe bool StringListIteratorEquals(Handle8* bhp, Handle8* bhq)
   {
     return *(int*) bhp == *(int*) bhq;
   }
 
-  internal static unsafe nc.NcBlock* GetH6Handle(NcHandle* bhp)
+  internal static unsafe nc.NcBlock* ReadStringListNodePtr(NcHandle* bhp)
   {
     return (nc.NcBlock*) *(int*) bhp;
   }
@@ -1043,12 +1043,12 @@ internal partial class Module1
     FreeMemory(bhq);
   }
 
-  internal static unsafe Offset* GetNcOffset(nc.NcBlock* bhp)
+  internal static unsafe Offset* NodeValue(nc.NcBlock* bhp)
   {
     return (Offset*) ((nint) bhp + 12);
   }
 
-  internal static unsafe void ReleaseMf(MfHandle* bhp, nc.NcBlock* bhq, uint bhr)
+  internal static unsafe void FreeStringListNode(MfHandle* bhp, nc.NcBlock* bhq, uint bhr)
   {
     FreeMemory(bhq);
   }
@@ -1087,39 +1087,39 @@ internal partial class Module1
     return false;
   }
 
-  internal static unsafe nc.NcBlock** GetHcSlot(ComSlot* bhp)
+  internal static unsafe nc.NcBlock** StringListRoot(ComSlot* bhp)
   {
     return (nc.NcBlock**) (*(int*)((nint) bhp + 4) + 4);
   }
 
-  internal static unsafe sbyte* GetNcByte56(nc.NcBlock* bhp)
+  internal static unsafe sbyte* NodeColor(nc.NcBlock* bhp)
   {
     return (sbyte*) ((nint) bhp + 56);
   }
 
-  internal static unsafe sbyte* GetNcByte57(nc.NcBlock* bhp)
+  internal static unsafe sbyte* NodeIsNil(nc.NcBlock* bhp)
   {
     return (sbyte*) ((nint) bhp + 57);
   }
 
-  internal static unsafe nc.NcBlock** CastNcHandle(nc.NcBlock* bhp)
+  internal static unsafe nc.NcBlock** NodeLeft(nc.NcBlock* bhp)
   {
     return (nc.NcBlock**) bhp;
   }
 
-  internal static unsafe nc.NcBlock** GetNcSlot1(nc.NcBlock* bhp)
+  internal static unsafe nc.NcBlock** NodeParent(nc.NcBlock* bhp)
   {
     return (nc.NcBlock**) ((nint) bhp + 4);
   }
 
-  internal static unsafe nc.NcBlock** GetNcSlot2(nc.NcBlock* bhp)
+  internal static unsafe nc.NcBlock** NodeRight(nc.NcBlock* bhp)
   {
     return (nc.NcBlock**) ((nint) bhp + 8);
   }
 
-  internal static unsafe Handle8* ReleaseF8(Handle8* bhp)
+  internal static unsafe Handle8* AdvanceStringListIterator(Handle8* bhp)
   {
-    NextNcNode((NcHandle*) bhp);
+    NextStringListNode((NcHandle*) bhp);
     return bhp;
   }
 
@@ -1168,7 +1168,7 @@ internal partial class Module1
     SetSpanSlotTagged(bhp, bhq, bhr, bhs, bht);
   }
 
-  internal static unsafe ValueTarget* ApplyIx(Iterator* bhp, PrHandle bhq, PrHandle bhr, ValueTarget* bhs)
+  internal static unsafe ValueTarget* CopyHandleRange(Iterator* bhp, PrHandle bhq, PrHandle bhr, ValueTarget* bhs)
   {
     Allocator bhu = default (Allocator);
     return CopyNavigatorHandles(bhq, bhr, bhs, (R5Handle*) ((nint) bhp + 12), bhu);
@@ -1179,7 +1179,7 @@ internal partial class Module1
     return (AnsiString*) bhp;
   }
 
-  internal static unsafe ValueTarget* ApplyIxOo(Iterator* bhp, ValueTarget* bhq, ValueTarget* bhr, ValueTarget* bhs)
+  internal static unsafe ValueTarget* CopyHandleRange(Iterator* bhp, ValueTarget* bhq, ValueTarget* bhr, ValueTarget* bhs)
   {
     Allocator bhu = default (Allocator);
     return CopyNavigatorHandles(bhq, bhr, bhs, (R5Handle*) ((nint) bhp + 12), 0, bhu);

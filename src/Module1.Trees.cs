@@ -573,14 +573,14 @@ internal partial class Module1
 		return (AnsiString*)((byte*)node + 12);
 	}
 
-	internal static unsafe TreeItemIterator* ZeroEh(TreeItemIterator* iterator)
+	internal static unsafe TreeItemIterator* ZeroTreeItemIterator(TreeItemIterator* iterator)
 	{
 		ClearTreeItemHandle((TreeItemHandle*)iterator);
 		return iterator;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool EhEquals(TreeItemIterator* left, TreeItemIterator* right)
+	internal static unsafe bool TreeItemIteratorEquals(TreeItemIterator* left, TreeItemIterator* right)
 	{
 		return *(int*)left == *(int*)right;
 	}
@@ -645,7 +645,7 @@ internal partial class Module1
 		DestroyTreeItemRef(item);
 	}
 
-	internal static unsafe TreeItemIterator* ResetEh(TreeItemIterator* iterator)
+	internal static unsafe TreeItemIterator* ResetTreeItemIterator(TreeItemIterator* iterator)
 	{
 		ClearTreeItemHandle((TreeItemHandle*)iterator);
 		return iterator;
@@ -1145,7 +1145,7 @@ internal partial class Module1
 		FreeMemory((void*)(*(int*)owner));
 	}
 
-	internal static unsafe void FreeJ1Node(LinkBuffer* buffer, LinkNode* node, uint count)
+	internal static unsafe void FreeLinkNode(LinkBuffer* buffer, LinkNode* node, uint count)
 	{
 		FreeMemory(node);
 	}

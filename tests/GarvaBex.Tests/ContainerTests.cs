@@ -252,8 +252,8 @@ public unsafe class ContainerTests
 		sources[0] = Handle(navigators[0]);
 		sources[1] = Handle(navigators[1]);
 		var vector = (Iterator*)Block(16);
-		Assert.True(Module1.ApplyIxOo(vector, (ValueTarget*)sources, (ValueTarget*)last, (ValueTarget*)copies) == (ValueTarget*)(copies + 2));
-		Assert.True(Module1.ApplyIx(vector, *(PrHandle*)&sources, *(PrHandle*)&last, (ValueTarget*)(copies + 2)) == (ValueTarget*)(copies + 4));
+		Assert.True(Module1.CopyHandleRange(vector, (ValueTarget*)sources, (ValueTarget*)last, (ValueTarget*)copies) == (ValueTarget*)(copies + 2));
+		Assert.True(Module1.CopyHandleRange(vector, *(PrHandle*)&sources, *(PrHandle*)&last, (ValueTarget*)(copies + 2)) == (ValueTarget*)(copies + 4));
 		for (int i = 0; i < 4; i++)
 		{
 			Assert.NotEqual(sources[i % 2], copies[i]);
@@ -262,7 +262,7 @@ public unsafe class ContainerTests
 		Assert.NotEqual(copies[0], copies[2]);
 		*(int*)vector = (int)copies;
 		((int*)vector)[1] = ((int*)vector)[2] = (int)(copies + 4);
-		Module1.ReleaseIx(vector);
+		Module1.DisposeHandleVector(vector);
 		AssertEmpty(vector, 3);
 		Module1.FreeGcHandle((GcHandleRef*)sources);
 		Module1.FreeGcHandle((GcHandleRef*)(sources + 1));
@@ -305,14 +305,14 @@ public unsafe class ContainerTests
 		Module1.PushBackMoved((NativeSizedRef*)(nodes[3] + 40), Put(value, Long));
 		string walk = "";
 		int node = **(int**)(map + 4);
-		for (; node != *(int*)(map + 4); Module1.ReleaseF8((Handle8*)&node))
+		for (; node != *(int*)(map + 4); Module1.AdvanceStringListIterator((Handle8*)&node))
 		{
-			walk += Text(Module1.GetNcString((nc.NcBlock*)node)) + ",";
+			walk += Text(Module1.NodeKey((nc.NcBlock*)node)) + ",";
 		}
 		Assert.Equal("key 0,key 1," + Long + ",key 3,key 4,", walk);
-		Module1.ReleaseF8((Handle8*)&node);
+		Module1.AdvanceStringListIterator((Handle8*)&node);
 		Assert.Equal(*(int*)(map + 4), node);
-		Module1.DisposeBr((ComWrapper*)map);
+		Module1.DisposeStringListMap((ComWrapper*)map);
 		AssertEmpty(map + 4, 2);
 		Module1.FreeMemory(map);
 
